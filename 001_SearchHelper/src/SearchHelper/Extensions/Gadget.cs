@@ -1,0 +1,9 @@
+namespace SearchHelper.Extensions
+{
+    public class Gadget : Extension
+    {
+        public Gadget()
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace SearchHelper.Extensions
+{
+	public class WindowsProgram:Extension
+	{
+		public string FeatureName{get;set;}
+	}
+}
