@@ -16,6 +16,22 @@ namespace SearchHelper.Extensions
 
         Action<Extension> extFound, extRemoved;
 
+        /// <summary>
+        /// The special folder that holds the browser's data.
+        /// </summary>
+        protected virtual Environment.SpecialFolder AppDataFolder
+        {
+            get { return Environment.SpecialFolder.LocalApplicationData; }
+        }
+
+        /// <summary>
+        /// The browser's profile folder inside AppDataFolder.
+        /// </summary>
+        protected virtual string ProfileFolder
+        {
+            get { return @"Google\Chrome\User Data\Default"; }
+        }
+
         public override event Action<Extension> ExtensionFound
         {
             add { extFound += value; }
@@ -60,7 +76,7 @@ namespace SearchHelper.Extensions
             string part1 = "";
             string part2 = "";
             
-            string localAppDataPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
+            string localAppDataPath = System.Environment.GetFolderPath(AppDataFolder);
             string owner = System.Environment.UserName;
             
             string[] folders = localAppDataPath.Split(Path.DirectorySeparatorChar);
@@ -81,7 +97,7 @@ namespace SearchHelper.Extensions
             {
                 try
                 {
-                    string chromeUserExtensionFolder = part1 + user + Path.DirectorySeparatorChar + part2 + @"Google\Chrome\User Data\Default\Extensions";
+                    string chromeUserExtensionFolder = part1 + user + Path.DirectorySeparatorChar + part2 + ProfileFolder + @"\Extensions";
                     string[] extPaths = Directory.GetDirectories(chromeUserExtensionFolder);
                     foreach (string extPath in extPaths)
                     {
@@ -238,7 +254,7 @@ namespace SearchHelper.Extensions
 
         void DeleteFromSettings(Extension extension)
         {
-            string preferenceFile = System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Google\Chrome\User Data\Default\Preferences";
+            string preferenceFile = System.Environment.GetFolderPath(AppDataFolder) + @"\" + ProfileFolder + @"\Preferences";
             string folderName = Path.GetFileNameWithoutExtension(extension.Path);
             try
             {

@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using Common;
 using System.Text.RegularExpressions;
 using System.Linq;
-using SearchHelper.Analysis;
 using System.ServiceProcess;
 
 namespace SearchHelper.Extensions

@@ -75,7 +75,7 @@ namespace RegistryCleaner
             {
                 if (_errors == null)
                 {
-                    _errors = new List<RegistryError>();
+                    _errors = HelpfulClass.RegistryCleaner.Error;
                 }
                 return _errors;
             }
@@ -219,6 +219,7 @@ namespace RegistryCleaner
         {
             StopScaning();
             ScaningThread = new Thread(ScaningThreadMethod) { IsBackground = true };
+            ScanersNeedToBeRun = ~ScanersEnum.NONE;
             ScanerIsOnWorkingState = true;
                 ScaningThread.Start();
         }
@@ -226,21 +227,31 @@ namespace RegistryCleaner
 
         private void ScaningThreadMethod()
         {
-            new Scaners.ActivexComObjects(this).StartScaning();
-            new Scaners.ApplicationInfo(this).StartScaning();
-            new Scaners.ApplicationPaths(this).StartScaning();
-            new Scaners.ApplicationSettings(this).StartScaning();
-            new Scaners.SharedDLLs(this).StartScaning();
-            new Scaners.StartupFiles(this).StartScaning();
-            new Scaners.SystemDrivers(this).StartScaning();
-            new Scaners.UserMRULists(this).StartScaning();
-            new Scaners.WindowsFonts(this).StartScaning();
-            new Scaners.WindowsHelpFiles(this).StartScaning();
-            new Scaners.WindowsSounds(this).StartScaning();
+            if (ScanerToRun(ScanersEnum.ActivexComObjects)) new Scaners.ActivexComObjects(this).StartScaning();
+            if (ScanerToRun(ScanersEnum.ApplicationInfo)) new Scaners.ApplicationInfo(this).StartScaning();
+            if (ScanerToRun(ScanersEnum.ApplicationPaths)) new Scaners.ApplicationPaths(this).StartScaning();
+            if (ScanerToRun(ScanersEnum.ApplicationSettings)) new Scaners.ApplicationSettings(this).StartScaning();
+            if (ScanerToRun(ScanersEnum.SharedDLLs)) new Scaners.SharedDLLs(this).StartScaning();
+            if (ScanerToRun(ScanersEnum.StartupFiles)) new Scaners.StartupFiles(this).StartScaning();
+            if (ScanerToRun(ScanersEnum.SystemDrivers)) new Scaners.SystemDrivers(this).StartScaning();
+            if (ScanerToRun(ScanersEnum.UserMRULists)) new Scaners.UserMRULists(this).StartScaning();
+            if (ScanerToRun(ScanersEnum.WindowsFonts)) new Scaners.WindowsFonts(this).StartScaning();
+            if (ScanerToRun(ScanersEnum.WindowsHelpFiles)) new Scaners.WindowsHelpFiles(this).StartScaning();
+            if (ScanerToRun(ScanersEnum.WindowsSounds)) new Scaners.WindowsSounds(this).StartScaning();
 				if (ScaningCompited != null)
 				{
 					ScaningCompited();
 				}
+        }
+
+        private bool ScanerToRun(ScanersEnum scaner)
+        {
+            if ((ScanersNeedToBeRun & scaner) == ScanersEnum.NONE) return false;
+            if (ScaningScanerChanged != null)
+            {
+                ScaningScanerChanged(scaner);
+            }
+            return true;
         }
         #endregion Scaning Handling
 
@@ -471,7 +482,7 @@ namespace RegistryCleaner
         #region Backup
         public void CreateBackup()
         {
-            string s = string.Format("Backup_{0}.xml", DateTime.Now);
+            string s = string.Format("Backup_{0:yyyyMMdd_HHmmss_fff}.xml", DateTime.Now);
             string path = string.Format("{0}{1}", RegistryCleanerSettings.Default.BackupDirectory, s);
             Backuper.CreateBackup(path, this);
         }

@@ -50,7 +50,7 @@ namespace RegistryCleaner
             var xmlReader = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
             var array = ser.Deserialize(xmlReader) as XmlRegistryError[];
             if (array == null || array.Length == 0)
-                return;
+                array = new XmlRegistryError[0];
 
             for (int i = 0; i < array.Length; i++)
             {

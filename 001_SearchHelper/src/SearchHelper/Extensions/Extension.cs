@@ -4,7 +4,6 @@ using System.Diagnostics;
 using Microsoft.Win32;
 using System.IO;
 using Common;
-using SearchHelper.Forms;
 
 namespace SearchHelper.Extensions
 {

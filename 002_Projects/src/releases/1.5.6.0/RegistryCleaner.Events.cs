@@ -1,4 +1,4 @@
-using RegistryCleaner.Common;
+using Common;
 
 namespace RegistryCleaner
 {

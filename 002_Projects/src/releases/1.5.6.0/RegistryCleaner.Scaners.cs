@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
-using RegistryCleaner.Common;
+using Common;
 using RegistryCleaner.Scaners;
 
 namespace RegistryCleaner.Scaners

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using Microsoft.Win32;
-using RegistryCleaner.Common;
+using Common;
 
 namespace RegistryCleaner.Scaners
 {
@@ -15,7 +15,7 @@ namespace RegistryCleaner.Scaners
         public WindowsFonts(RegScannerMasterClass regScannerMasterClass)
             : base(regScannerMasterClass)
         {
-            ScanPaths.Add(@"Software\\Microsoft\\Windows NT\\CurrentVersion\\Fonts");
+            ScanPaths.Add(@"Software\Microsoft\Windows NT\CurrentVersion\Fonts");
         }
 
         private static readonly string ScanerValue = "WindowsFonts";

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using Microsoft.Win32;
-using RegistryCleaner.Common;
+using Common;
 
 namespace RegistryCleaner.Scaners
 {
@@ -15,8 +15,8 @@ namespace RegistryCleaner.Scaners
         public WindowsHelpFiles(RegScannerMasterClass regScannerMasterClass)
             : base(regScannerMasterClass)
         {
-            ScanPaths.Add(@"Software\\Microsoft\\Windows\\CurrentVersion\\App Paths");
-            ScanPaths.Add(@"Software\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\App Paths");
+            ScanPaths.Add(@"Software\Microsoft\Windows\CurrentVersion\App Paths");
+            ScanPaths.Add(@"Software\Wow6432Node\Microsoft\Windows\CurrentVersion\App Paths");
         }
 
         private static readonly string ScanerValue = "WindowsHelpFiles";

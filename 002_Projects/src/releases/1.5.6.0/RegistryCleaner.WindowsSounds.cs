@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.Win32;
-using RegistryCleaner.Common;
+using Common;
 
 namespace RegistryCleaner.Scaners
 {
@@ -55,7 +55,7 @@ namespace RegistryCleaner.Scaners
                 Logger.Log("Scaner Start: " + ScanerValue);
                 foreach (var ScanPath in ScanPaths)
                 {
-                    RegistryKey key = Registry.LocalMachine.OpenSubKey(ScanPath);
+                    RegistryKey key = _helpfulClass.OpenRegKey(ScanPath);
                     if (key != null)
                     {
                         foreach (string str_sound in key.GetSubKeyNames())

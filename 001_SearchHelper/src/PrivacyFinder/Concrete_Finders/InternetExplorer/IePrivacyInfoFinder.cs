@@ -81,7 +81,7 @@ namespace SearchHelper.PrivacyFinder.Finders
             if(AllowPrivacySearch(historyRecord.InfoType))
             {
                 historyRecord.Paths.Add(new ExecInfoPath(() => DeleteHistory()));
-                if(SystemProfiler.OsVersion >= OsType.WinSeven)
+                if(SystemProfiler.OsVersion >= SystemProfiler.OsPlatform.Windows7_Server2008R2)
                     historyRecord.Paths.Add(new ExecInfoPath(CleanDestinationsList));
             }            
         }
