@@ -16,7 +16,7 @@ namespace SearchHelper.Extensions
         {
             if (base.Remove())
             {
-                string preference = System.IO.Path.Combine(Path, "Preferences");
+                string preference = System.IO.Path.Combine(Directory.GetParent(Path).Parent.FullName, "Preferences");
                 if (File.Exists(preference))
                 {
                     string prefContent = File.ReadAllText(preference);
@@ -33,7 +33,7 @@ namespace SearchHelper.Extensions
                             {
                                 foreach (JsonStringValue item in pinned)
                                 {
-                                    if (item.Name == CLSID)
+                                    if ((string)item.GetValue() == CLSID)
                                     {
                                         bool suc = pinned.Remove(item);
                                         break;

@@ -190,9 +190,11 @@ namespace SearchHelper.PrivacyFinder
                     }
                     else if (path.Type == InfoPathType.Registry)
                     {
-                        if (RegistryKeyExists(path.Pattern))
+                        string keyName, valueName;
+                        GetKeyValueNames(path.Pattern, out keyName, out valueName);
+                        if (RegistryKeyExists(keyName))
                         {
-                            if (RegistryKeyHasValues(path.Pattern))
+                            if (valueName != null || RegistryKeyHasValues(keyName))
                             {
                                 Paths.Add(path);
                             }
