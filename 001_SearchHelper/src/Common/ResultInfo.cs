@@ -9,10 +9,18 @@ namespace Common
 	public class ResultInfo : DispatcherObject
 	{
 		private bool _memorizedDeleteState;
+		private object _iconImage;
 
 		public bool? Delete { get; set; }
 
-		public ImageSource IconImage { get; set; }
+		/// <summary>
+		/// Kept in an object field: a field of a WPF type would keep this class from loading where WPF is missing (Mono).
+		/// </summary>
+		public ImageSource IconImage
+		{
+			get { return (ImageSource)_iconImage; }
+			set { _iconImage = value; }
+		}
 
 		public string PathToFolder { get; set; }
 

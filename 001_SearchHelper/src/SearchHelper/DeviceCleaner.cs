@@ -134,6 +134,7 @@ namespace SearchHelper
 
             CleanTrashes = new Dictionary<string, long>();
             DirectoriesToDelete = new List<string>();
+            TrashSize = 0;
 
             #region internal_finding_function
             Dictionary<string, List<FileInfo>> files_table = null;

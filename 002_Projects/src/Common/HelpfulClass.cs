@@ -32,32 +32,7 @@ namespace Common
         /// </summary>
         public void AddNewRegKeyError(ScanersEnum scanner, string scannerName, RegErrorTypes errorType, string keyPath, string valueName, string data)
         {
-            var error = new RegistryError(scanner, scannerName, errorType, keyPath, valueName, data);
-            error.XmlItem = new XmlRegistryError { BaseKey = error.BaseKey, SubKey = error.SubKey, Values = ReadValues(keyPath, valueName) };
-            RegistryCleaner.Error.Add(error);
-        }
-
-        /// <summary>
-        /// What deleting the error removes: the one value, or every value of the key.
-        /// </summary>
-        private XmlRegistryKeyValue[] ReadValues(string keyPath, string valueName)
-        {
-            var values = new List<XmlRegistryKeyValue>();
-            using (RegistryKey key = OpenRegKey(keyPath))
-            {
-                if (key != null)
-                {
-                    foreach (string name in key.GetValueNames())
-                    {
-                        if (!string.IsNullOrEmpty(valueName) && name != valueName)
-                            continue;
-                        object value = key.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
-                        if (value != null)
-                            values.Add(new XmlRegistryKeyValue { Name = name, Value = value, Type = key.GetValueKind(name) });
-                    }
-                }
-            }
-            return values.ToArray();
+            RegistryCleaner.Error.Add(new RegistryError(scanner, scannerName, errorType, keyPath, valueName, data));
         }
 
         internal static void SplitKeyPath(string keyPath, out string baseKey, out string subKey)

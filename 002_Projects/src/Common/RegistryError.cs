@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Xml.Serialization;
 using Microsoft.Win32;
 
@@ -80,9 +81,30 @@ namespace Common
         public RegInfo UIWrapper { get; set; }
 
         /// <summary>
-        /// What deleting this error removes, as the backup keeps it.
+        /// What deleting this error removes now (the one value, or every value of the key), as the backup keeps it.
         /// </summary>
-        public XmlRegistryError XmlItem { get; set; }
+        public XmlRegistryError XmlItem
+        {
+            get
+            {
+                var values = new List<XmlRegistryKeyValue>();
+                using (RegistryKey key = new HelpfulClass().OpenRegKey(RegKeyPath))
+                {
+                    if (key != null)
+                    {
+                        foreach (string name in key.GetValueNames())
+                        {
+                            if (!string.IsNullOrEmpty(ValueName) && name != ValueName)
+                                continue;
+                            object value = key.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+                            if (value != null)
+                                values.Add(new XmlRegistryKeyValue { Name = name, Value = value, Type = key.GetValueKind(name) });
+                        }
+                    }
+                }
+                return new XmlRegistryError { BaseKey = BaseKey, SubKey = SubKey, Values = values.ToArray() };
+            }
+        }
     }
 
     /// <summary>

@@ -79,8 +79,8 @@ namespace SearchHelper.Extensions
                         XmlDocument gadgetXML = new XmlDocument();
                         gadgetXML.XmlResolver = null;
 
-                        gadgetXML.Load(xmlPath);
-                        iconPath = item + Path.DirectorySeparatorChar + gadgetXML.GetElementsByTagName("icons")[0].Attributes["src"].Value;//item содержит полный путь к гаджету, к нему добавляется путь к иконке из Gadget.xml
+                        gadgetXML.LoadXml(File.ReadAllText(xmlPath));
+                        iconPath = item + Path.DirectorySeparatorChar + gadgetXML.GetElementsByTagName("icon")[0].Attributes["src"].Value;//item содержит полный путь к гаджету, к нему добавляется путь к иконке из Gadget.xml
                         name = gadgetXML.GetElementsByTagName("name")[0].InnerText;
                     }
                     else

@@ -9,9 +9,9 @@ namespace SearchHelper.PrivacyFinder.Finders
             LocationPatterns.Add(PrivacyInfoType.History, new InfoPath[]
             {
                 new InfoPath(InfoPathType.FileDirect, @"%APPDATA%\Microsoft\Windows\Recent\"),
-                new InfoPath(InfoPathType.Registry, @"HKCU:\Software\Classes\Local Settings\Software\Microsoft\Windows\Shell\BagMRU;"),
-                new InfoPath(InfoPathType.Registry, @"HKCU:\Software\Classes\Local Settings\Software\Microsoft\Windows\Shell\Bags;"),
-                new InfoPath(InfoPathType.Registry, @"HKCU:\Software\Microsoft\Windows\Shell\BagMRU;")
+                new InfoPath(InfoPathType.Registry, @"HKEY_CURRENT_USER\Software\Classes\Local Settings\Software\Microsoft\Windows\Shell\BagMRU"),
+                new InfoPath(InfoPathType.Registry, @"HKEY_CURRENT_USER\Software\Classes\Local Settings\Software\Microsoft\Windows\Shell\Bags"),
+                new InfoPath(InfoPathType.Registry, @"HKEY_CURRENT_USER\Software\Microsoft\Windows\Shell\BagMRU")
             });
         }
         private static string applicationName = @"Проводник";
