@@ -64,12 +64,36 @@ namespace SearchHelper.Tests
 		[Fact]
 		public void LoadListsRunValuesGroupedByFile()
 		{
+			// a program named without a folder is found in the PATH folders
+			string pathFolder = Directory.CreateDirectory(Path.Combine(_folder, "bin")).FullName;
+			string program = "StartupTestOnPath" + Guid.NewGuid().ToString("N");
+			File.WriteAllText(Path.Combine(pathFolder, program), "");
+			string oldPath = Environment.GetEnvironmentVariable("PATH");
+			Environment.SetEnvironmentVariable("PATH", pathFolder + Path.PathSeparator + oldPath);
+			using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RunKey))
+			{
+				key.SetValue(program, program + " -c true");
+			}
 			var manager = new Manager(_xml);
-			manager.Load();
+			try
+			{
+				manager.Load();
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PATH", oldPath);
+				using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RunKey, true))
+				{
+					key.DeleteValue(program, false);
+				}
+			}
 
 			StartupGroupedElement group = Group(manager);
 			Assert.All(group.Elements, e => Assert.True(e.IsEnabled));
 			Assert.All(group.Elements, e => Assert.Equal(StartupSection.CurrentUser, e.Section));
+			StartupElement byName = manager.Elements.Find(g => g.FilePath == program).Elements[0];
+			Assert.Equal(program, byName.Value);
+			Assert.Equal("-c true", byName.Arguments);
 		}
 
 		[Fact]

@@ -129,13 +129,19 @@ namespace Common
             return names;
         }
 
+        /// <summary>
+        /// True when the file exists; a name without a folder is also looked up in the PATH folders.
+        /// </summary>
         public static bool FileExists(string path)
         {
             if (string.IsNullOrEmpty(path))
                 return false;
             try
             {
-                return File.Exists(Environment.ExpandEnvironmentVariables(path).Trim().Trim('"'));
+                string file = Environment.ExpandEnvironmentVariables(path).Trim().Trim('"');
+                return File.Exists(file)
+                       || file.IndexOfAny(new[] { '\\', '/' }) < 0
+                       && new HelpfulClass().PathExists(file, (Environment.GetEnvironmentVariable("PATH") ?? "").Replace(Path.PathSeparator, ';'));
             }
             catch (Exception)
             {

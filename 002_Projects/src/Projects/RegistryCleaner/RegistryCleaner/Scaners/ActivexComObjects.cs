@@ -105,13 +105,7 @@ namespace RegistryCleaner.Scaners
         private bool ServerFileExists(string str_File)
         {
             string strFile, string_Args;
-            if (HelpfulClass.FileExists(str_File) || HelpfulClass.GetPathAndArgs(str_File, out strFile, out string_Args))
-            {
-                return true;
-            }
-            string str_Name = str_File.Trim().Trim('"');
-            return str_Name.IndexOf('\\') < 0
-                   && _helpfulClass.PathExists(str_Name, Environment.GetEnvironmentVariable("PATH") ?? "");
+            return HelpfulClass.GetPathAndArgs(str_File, out strFile, out string_Args);
         }
     }
 }
