@@ -35,6 +35,8 @@ namespace SearchHelper.Tests
 				string report = Plant(root, "throttlesplashreport.png", 7);
 				string part = Plant(root, Path.Combine(".download", "part"), 11);
 				string nested = Plant(root, Path.Combine(".download", "sub", "nested"), 13);
+				// Found three times: by its name, in .download and in the data folder nested in it.
+				string inner = Plant(root, Path.Combine(".download", "data", "speedtest.config"), 19);
 				string other = Plant(root, "keep.config", 17);
 
 				var cleaner = new DeviceCleaner();
@@ -48,6 +50,8 @@ namespace SearchHelper.Tests
 				Assert.Equal(7, cleaner.CleanTrashes[report]);
 				Assert.Equal(11, cleaner.CleanTrashes[part]);
 				Assert.Equal(13, cleaner.CleanTrashes[nested]);
+				Assert.Equal(19, cleaner.CleanTrashes[inner]);
+				Assert.Equal(cleaner.CleanTrashes.Values.Sum(), cleaner.TrashSize);
 				Assert.False(cleaner.CleanTrashes.ContainsKey(other));
 				Assert.Contains(Path.Combine(root, ".download"), cleaner.DirectoriesToDelete);
 				Assert.Contains(Path.Combine(root, ".download", "sub"), cleaner.DirectoriesToDelete);

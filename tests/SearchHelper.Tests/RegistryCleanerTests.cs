@@ -13,6 +13,10 @@ namespace SearchHelper.Tests
 	{
 		private const string FontsKey = @"Software\Microsoft\Windows NT\CurrentVersion\Fonts";
 		private const string WinlogonKey = @"Software\Microsoft\Windows NT\CurrentVersion\Winlogon";
+		private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+		private const string SharedDllsKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\SharedDLLs";
+		private const string Drivers32Key = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Drivers32";
+		private const string HelpFilesKey = @"Software\Microsoft\Windows\CurrentVersion\App Paths";
 		private readonly string _id = "SearchHelperTest" + Guid.NewGuid().ToString("N");
 		private readonly string _folder;
 		private readonly string _existing;
@@ -30,18 +34,18 @@ namespace SearchHelper.Tests
 
 		public void Dispose()
 		{
-			foreach (string key in new[] { FontsKey, WinlogonKey })
+			foreach (string key in new[] { FontsKey, WinlogonKey, RunKey, SharedDllsKey, Drivers32Key, HelpFilesKey })
 			{
 				using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key, true))
 				{
-					if (k != null)
+					foreach (string name in k == null ? new string[0] : k.GetValueNames().Where(n => n.Contains(_id)).ToArray())
 					{
-						k.DeleteValue(_id + "missing", false);
-						k.DeleteValue(_id + "present", false);
+						k.DeleteValue(name);
 					}
 				}
 			}
 			Registry.Users.DeleteSubKeyTree(_id, false);
+			Registry.Users.DeleteSubKeyTree(_id + "apps", false);
 			Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + _clsidMissing, false);
 			Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + _clsidExisting, false);
 			Registry.CurrentUser.DeleteSubKeyTree(@"Software\" + _id, false);
@@ -49,7 +53,7 @@ namespace SearchHelper.Tests
 			HelpfulClass.RegistryCleaner.Error.Clear();
 		}
 
-		private void SetValue(RegistryKey hive, string key, string name, string value)
+		private void SetValue(RegistryKey hive, string key, string name, object value)
 		{
 			using (RegistryKey k = hive.CreateSubKey(key))
 			{
@@ -64,6 +68,21 @@ namespace SearchHelper.Tests
 			SetValue(Registry.LocalMachine, FontsKey, _id + "present", _existing);
 			SetValue(Registry.LocalMachine, WinlogonKey, _id + "missing", "\"" + missing + "\" /start");
 			SetValue(Registry.LocalMachine, WinlogonKey, _id + "present", "\"" + _existing + "\" /start");
+			// Logon settings that name no file, and Userinit's list form, are no startup errors.
+			SetValue(Registry.LocalMachine, WinlogonKey, _id + "number", 1);
+			SetValue(Registry.LocalMachine, WinlogonKey, _id + "text", "0 0 0");
+			SetValue(Registry.LocalMachine, WinlogonKey, _id + "list", _existing + ",");
+			SetValue(Registry.LocalMachine, RunKey, _id + "missing", "\"" + missing + "\" /start");
+			SetValue(Registry.LocalMachine, SharedDllsKey, missing, 1);
+			SetValue(Registry.LocalMachine, SharedDllsKey, _existing, 1);
+			SetValue(Registry.LocalMachine, Drivers32Key, _id + "missing", missing);
+			SetValue(Registry.LocalMachine, Drivers32Key, _id + "present", _existing);
+			// A help file's name and its folder: an error only when the file is in neither.
+			File.WriteAllText(Path.Combine(_folder, _id + ".hlp"), "x");
+			SetValue(Registry.LocalMachine, HelpFilesKey, _id + ".hlp", _folder);
+			SetValue(Registry.LocalMachine, HelpFilesKey, _id + "missing.hlp", _folder);
+			// The machine's uninstall list is missing: the user's is still scanned (an empty entry is an error).
+			Registry.Users.CreateSubKey(_id + @"apps\ApplicationInfo_STR_40\EmptyProgram").Close();
 			SetValue(Registry.Users, _id + @"\AppEvents\Schemes\Apps\TestApp\TestEvent\current", "", Path.Combine(_folder, "missing.wav"));
 			SetValue(Registry.ClassesRoot, @"CLSID\" + _clsidMissing + @"\InprocServer32", "", missing);
 			SetValue(Registry.ClassesRoot, @"CLSID\" + _clsidExisting + @"\InprocServer32", "", _existing);
@@ -93,11 +112,16 @@ namespace SearchHelper.Tests
 			List<RegistryError> mine = master.Errors.Where(e => e.RegKeyPath.IndexOf(_id, StringComparison.OrdinalIgnoreCase) >= 0
 				|| (e.ValueName ?? "").StartsWith(_id) || e.Data.Contains(_folder)).ToList();
 			Assert.Contains(mine, e => e.Scanner == ScanersEnum.WindowsFonts && e.ValueName == _id + "missing");
-			Assert.Contains(mine, e => e.Scanner == ScanersEnum.StartupFiles && e.ValueName == _id + "missing");
+			Assert.Contains(mine, e => e.Scanner == ScanersEnum.StartupFiles && e.ValueName == _id + "missing" && e.RegKeyPath.EndsWith(WinlogonKey, StringComparison.OrdinalIgnoreCase));
+			Assert.Contains(mine, e => e.Scanner == ScanersEnum.StartupFiles && e.ValueName == _id + "missing" && e.RegKeyPath.EndsWith(RunKey, StringComparison.OrdinalIgnoreCase));
+			Assert.Contains(mine, e => e.Scanner == ScanersEnum.SharedDLLs && e.ValueName == Path.Combine(_folder, "missing.dll"));
+			Assert.Contains(mine, e => e.Scanner == ScanersEnum.SystemDrivers && e.ValueName == _id + "missing");
+			Assert.Contains(mine, e => e.Scanner == ScanersEnum.WindowsHelpFiles && e.ValueName == _id + "missing.hlp");
+			Assert.Contains(mine, e => e.Scanner == ScanersEnum.ApplicationInfo && e.RegKeyPath.EndsWith("EmptyProgram", StringComparison.OrdinalIgnoreCase));
 			Assert.Contains(mine, e => e.Scanner == ScanersEnum.WindowsSounds && e.BaseKey == "HKEY_USERS");
 			Assert.Contains(mine, e => e.Scanner == ScanersEnum.ActivexComObjects
 				&& e.SubKey.IndexOf(_clsidMissing, StringComparison.OrdinalIgnoreCase) >= 0);
-			Assert.Equal(4, mine.Count);
+			Assert.Equal(9, mine.Count);
 			Assert.All(mine, e => Assert.True(e.UIWrapper.Delete));
 		}
 
@@ -133,13 +157,24 @@ namespace SearchHelper.Tests
 			master.RestoringComplited += () => restored = true;
 
 			master.CreateBackup();
+			Assert.Equal("", RegistryCleanerSettings.Default.BackupFile);
 			string backup = Path.GetFileName(Directory.GetFiles(backups).Single());
 			Assert.True(Deleter.DeleteRegistryKey("HKEY_CURRENT_USER", sub, ""));
 			Assert.Null(Registry.CurrentUser.OpenSubKey(sub));
+
+			// A key that cannot be created (a file stands where Mono keeps it) keeps the backup for a later restore.
+			string blocker = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".mono", "registry", "CurrentUser", "software", _id.ToLowerInvariant());
+			File.WriteAllText(blocker, "");
+			master.BeginRestoring(backup);
+			master.WaitForRestoring();
+			File.Delete(blocker);
+			Assert.True(restored);
+			Assert.Null(Registry.CurrentUser.OpenSubKey(sub));
+			Assert.Single(Directory.GetFiles(backups));
+
 			master.BeginRestoring(backup);
 			master.WaitForRestoring();
 
-			Assert.True(restored);
 			using (RegistryKey key = Registry.CurrentUser.OpenSubKey(sub))
 			{
 				Assert.Equal("some text", key.GetValue("text"));

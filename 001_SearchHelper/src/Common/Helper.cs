@@ -32,7 +32,7 @@ namespace SearchHelper
 		{
 			string temp = new string(' ', 255);
 			int retSize = GetPrivateProfileString(section, paramName, "", temp, 255, filename);
-			return temp;
+			return temp.Substring(0, retSize);
 		}
 
 		public static long GetSize(DirectoryInfo dirInfo)

@@ -187,6 +187,8 @@ namespace SearchHelper
                     foreach (KeyValuePair<string, ulong> item2 in FindFilesInDir(item, ref list))
                     {
                         long value2 = (long)item2.Value;
+                        if (CleanTrashes.ContainsKey(item2.Key.ToLower()))
+                            continue; // already found in an outer folder or by its name
                         CleanTrashes.Add(item2.Key.ToLower(), value2);
                         TrashSize += value2;
                     }
@@ -211,6 +213,8 @@ namespace SearchHelper
                                     foreach (KeyValuePair<string, ulong> item2 in FindFilesInDir(item1, ref list))
                                     {
                                         long value2 = (long)item2.Value;
+                                        if (CleanTrashes.ContainsKey(item2.Key))
+                                            continue;
                                         CleanTrashes.Add(item2.Key, value2);
                                         TrashSize += value2;
                                     }

@@ -34,7 +34,7 @@ namespace SearchHelper.Extensions
 
 		static readonly string DismFileName=Environment.ExpandEnvironmentVariables(@"%windir%\System32\Dism.exe");
 		static readonly string DismFileName1=Environment.ExpandEnvironmentVariables(@"%windir%\Sysnative\Dism.exe");
-		static readonly string CheckEncodingFileName=Environment.ExpandEnvironmentVariables(@"%windir%\Sysnative\Dism.exe");
+		static readonly string CheckEncodingFileName=Environment.ExpandEnvironmentVariables(@"%windir%\System32\chcp.com");
 		static readonly StringDictionary WindowsPrograms=new StringDictionary()
 		{
 			{"WindowsMediaPlayer", @"%ProgramFiles%\Windows Media Player\wmplayer.exe"},
@@ -109,7 +109,7 @@ namespace SearchHelper.Extensions
 		{
 			string path=Environment.ExpandEnvironmentVariables(@WindowsPrograms[featureName]);
 			var info=GetFeatureDisplayName(featureName);
-			if(info.State!=null && info.State.Contains("Installed"))
+			if(info.State!=null && info.State.Contains("Enabled"))
 			{
 				var item=new WindowsProgram()
 				{
@@ -146,25 +146,21 @@ namespace SearchHelper.Extensions
 			try{
 				int cp=-1;
 				try{
-					var filename=Environment.GetEnvironmentVariable("temp", EnvironmentVariableTarget.User)+@"\_";
 					var psi=new ProcessStartInfo(CheckEncodingFileName);
 					psi.UseShellExecute=false;
 					psi.CreateNoWindow=true;
-					psi.Arguments="/? >" + filename;
+					psi.RedirectStandardOutput=true;
 					var p=new Process();
 					p.StartInfo=psi;
 					bool t1=p.Start();
+					string output=p.StandardOutput.ReadToEnd();
 					p.WaitForExit();
-					string output=File.ReadAllText(filename);
-					try{
-						File.Delete(filename);
-					}catch{}
 					int i=output.IndexOf(":");
 					cp=Convert.ToInt32(output.Substring(i+1).Trim());
 				}catch{}
 				var psi1=new ProcessStartInfo(DismFileName1);
 				psi1.UseShellExecute=false;
-				psi1.Arguments=string.Format(@"/Online /Get-FeatureInfo /FeatureName:{0}", featureName);
+				psi1.Arguments=string.Format(@"/Online /English /Get-FeatureInfo /FeatureName:{0}", featureName);
 				psi1.RedirectStandardOutput=true;
 				psi1.CreateNoWindow=true;
 				psi1.StandardOutputEncoding= cp!=-1 ? Encoding.GetEncoding(cp) : Encoding.Default;
@@ -188,7 +184,7 @@ namespace SearchHelper.Extensions
 							val="Internet Explorer 11";
 						featureInfo.DisplayName=val;
 					}
-					m=Regex.Match(output1, @"Состояние : (.*?)$", RegexOptions.IgnoreCase);
+					m=Regex.Match(output1, @"^State : (.*?)\r?$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 					if(m.Success)
 					{
 						featureInfo.State=m.Groups[1].Value;
@@ -233,7 +229,7 @@ namespace SearchHelper.Extensions
 		{
 			var psi=new ProcessStartInfo(DismFileName);
 			psi.UseShellExecute=false;
-			psi.Arguments=string.Format(@"/Online /Disable-Feature /Featurename:{0}", extension.FeatureName);
+			psi.Arguments=string.Format(@"/Online /English /Disable-Feature /Featurename:{0}", extension.FeatureName);
 			psi.RedirectStandardOutput=true;
 			psi.CreateNoWindow=true;
 			

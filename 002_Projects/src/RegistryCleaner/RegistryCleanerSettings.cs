@@ -86,7 +86,7 @@ namespace RegistryCleaner
         {
             get
             {
-                if (String.IsNullOrEmpty(_backupFile))
+                if (String.IsNullOrEmpty(_backupFile) && this != Default)
                     _backupFile = Default.BackupFile;
 
                 return _backupFile;

@@ -52,6 +52,7 @@ namespace RegistryCleaner
             if (array == null || array.Length == 0)
                 array = new XmlRegistryError[0];
 
+            bool allRestored = true;
             for (int i = 0; i < array.Length; i++)
             {
                 string baseKey = array[i].BaseKey;
@@ -82,6 +83,7 @@ namespace RegistryCleaner
                         key = Registry.CurrentConfig.CreateSubKey(subKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 }
                 catch (Exception) { }
+                allRestored &= key != null;
 
 
                 if (key != null && array[i].Values != null)
@@ -94,7 +96,8 @@ namespace RegistryCleaner
             }
 
             reader.Close();
-            DeleteBackupFile(backupFilePath);
+            if (allRestored) // a key that could not be created keeps its backup
+                DeleteBackupFile(backupFilePath);
             Logger.Log(EmbeddedStrings.StringTable.Get(96));
         }
 

@@ -40,7 +40,7 @@ namespace SearchHelper.Extensions
             {
                 try
                 {
-                    Process.Start(Constants.PD_INF, "/x " + ext.Path);
+                    Process.Start(Constants.PD_INF, "/x \"" + ext.Path + "\"");
                 }
                 catch
                 {
@@ -49,7 +49,7 @@ namespace SearchHelper.Extensions
 
                 try
                 {
-                    Process.Start(Environment.GetFolderPath(Environment.SpecialFolder.System) + @"\cfgmgr32.exe", ext.Path + " /f");
+                    Process.Start(Environment.GetFolderPath(Environment.SpecialFolder.System) + @"\cfgmgr32.exe", "\"" + ext.Path + "\" /f");
                 }
                 catch
                 {
@@ -57,7 +57,7 @@ namespace SearchHelper.Extensions
 
                 try
                 {
-                    Process.Start(Environment.GetFolderPath(Environment.SpecialFolder.System) + @"\drvinst.exe", ext.Path + " /f");
+                    Process.Start(Environment.GetFolderPath(Environment.SpecialFolder.System) + @"\drvinst.exe", "\"" + ext.Path + "\" /f");
                 }
                 catch
                 {

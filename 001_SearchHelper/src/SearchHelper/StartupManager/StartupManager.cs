@@ -311,47 +311,59 @@ namespace SearchHelper.StartupManager
 		{
 			try
 			{
-				this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryAutoRunHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-				this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryOncerunHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-				this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryPoliciesHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-				this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryWindowsUserinitHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-				this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryWindowsHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-				this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryExplorerRunHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-				this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryExplorerRunOnceHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-				this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryPoliciesRunOnceHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-				this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryOncerunHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-				this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryPoliciesHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-				this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryWindowsUserinitHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-				this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryWindowsHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-				this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryExplorerRunHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryAutoRunHKLM));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryOncerunHKLM));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryPoliciesHKLM));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryWindowsUserinitHKLM));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryWindowsHKLM));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryExplorerRunHKLM));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryExplorerRunOnceHKLM));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryPoliciesRunOnceHKLM));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryOncerunHKLM));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryPoliciesHKLM));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryWindowsUserinitHKLM));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryWindowsHKLM));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryExplorerRunHKLM));
 
-				this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryExplorerRunOnceHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-				this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryPoliciesRunOnceHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-				this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryAutoRunHKLM, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryExplorerRunOnceHKLM));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryPoliciesRunOnceHKLM));
+				this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryAutoRunHKLM));
 
 				if (HelpfulClass.IsWinX64)
 				{
-					this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryAutoRunHKLMWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryOncerunHKLMWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryPoliciesHKLMWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryWindowsHKLMWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryExplorerRunHKLMWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryExplorerRunOnceHKLMWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryPoliciesRunOnceHKLMWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.LocalMachine.OpenSubKey(StartupManagerResources.registryRunOnceHKCUWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryAutoRunHKCUWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryOncerunHKCUWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryPoliciesHKCUWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryWindowsHKCUWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryExplorerRunHKCUWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryExplorerRunOnceHKCUWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryPoliciesRunOnceHKCUWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
-					this.LoadRegistryAutoRun(Registry.CurrentUser.OpenSubKey(StartupManagerResources.registryRunOnceHKCUWow6432, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryAutoRunHKLMWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryOncerunHKLMWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryPoliciesHKLMWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryWindowsHKLMWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryExplorerRunHKLMWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryExplorerRunOnceHKLMWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryPoliciesRunOnceHKLMWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.LocalMachine, StartupManagerResources.registryRunOnceHKCUWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryAutoRunHKCUWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryOncerunHKCUWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryPoliciesHKCUWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryWindowsHKCUWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryExplorerRunHKCUWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryExplorerRunOnceHKCUWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryPoliciesRunOnceHKCUWow6432));
+					this.LoadRegistryAutoRun(OpenAutoRunKey(Registry.CurrentUser, StartupManagerResources.registryRunOnceHKCUWow6432));
 				}
 			}
 			catch (SecurityException)
 			{
 				//ignored
+			}
+		}
+
+		private static RegistryKey OpenAutoRunKey(RegistryKey hive, string path)
+		{
+			try
+			{
+				return hive.OpenSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+			}
+			catch (SecurityException)
+			{
+				return null; // a key this user may not change is not listed; the others still are
 			}
 		}
 

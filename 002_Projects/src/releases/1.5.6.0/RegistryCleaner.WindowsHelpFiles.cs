@@ -68,8 +68,8 @@ namespace RegistryCleaner.Scaners
                 if (!string.IsNullOrEmpty(valueName))
                     if (
                         !string.IsNullOrEmpty(pathToHelpFile))
-                        if (!HelpfulClass.FileExists(pathToHelpFile) ||
-                            !HelpfulClass.FileExists(valueName) ||
+                        if (!HelpfulClass.FileExists(pathToHelpFile) &&
+                            !HelpfulClass.FileExists(valueName) &&
                             !HelpfulClass.FileExists(Path.Combine(pathToHelpFile, valueName)))
                             _helpfulClass.AddNewRegKeyError(ScanersEnum.WindowsHelpFiles, ScanerValue, RegErrorTypes.MissingEXE8Dot3, key_AppPaths.ToString(), valueName,valueName);
             }

@@ -100,7 +100,7 @@ namespace RegistryCleaner.Scaners
                 {
                     if (key_ARP == null)
                     {
-                        return false;
+                        continue;
                     }
                     foreach (String subkeystr_Prog in key_ARP.GetSubKeyNames())
                     {

@@ -22,7 +22,7 @@ namespace RegistryCleaner.Scaners
         public SharedDLLs(RegScannerMasterClass regScannerMasterClass)
             : base(regScannerMasterClass)
         {
-            ScanPaths.Add(@"SYSTEM\CurrentControlSet\Control\SessionManager");
+            ScanPaths.Add(@"SOFTWARE\Microsoft\Windows\CurrentVersion\SharedDLLs");
             if (HelpfulClass.IsWinX64)
             {
                 // только в 64битном процессе

@@ -28,9 +28,9 @@ namespace RegistryCleaner.Scaners
             ScanPaths.Add(@"Software\Microsoft\Windows NT\CurrentVersion\Windows");
             ScanPaths.Add(@"Software\Microsoft\Windows NT\CurrentVersion\Windows\appinit_dlls");
             ScanPaths.Add(@"Software\Microsoft\Windows NT\CurrentVersion\Windows\load");
-            ScanPaths.Add(@"Software\Microsoft\Windows NT\CurrentVersion\Windows\Run");
-            ScanPaths.Add(@"Software\Microsoft\Windows NT\CurrentVersion\Windows\RunOnce");
-            ScanPaths.Add(@"Software\Microsoft\Windows NT\CurrentVersion\Windows\RunOnceEx");
+            ScanPaths.Add(@"Software\Microsoft\Windows\CurrentVersion\Run");
+            ScanPaths.Add(@"Software\Microsoft\Windows\CurrentVersion\RunOnce");
+            ScanPaths.Add(@"Software\Microsoft\Windows\CurrentVersion\RunOnceEx");
             ScanPaths.AddRange
                 (HelpfulClass.GetUsersSubKeyNames(@"Software\Microsoft\Windows NT\CurrentVersion\Winlogon"));
             ScanPaths.AddRange
@@ -42,11 +42,11 @@ namespace RegistryCleaner.Scaners
             ScanPaths.AddRange
                 (HelpfulClass.GetUsersSubKeyNames(@"Software\Microsoft\Windows NT\CurrentVersion\Windows\load"));
             ScanPaths.AddRange
-                (HelpfulClass.GetUsersSubKeyNames(@"Software\Microsoft\Windows NT\CurrentVersion\Windows\Run"));
+                (HelpfulClass.GetUsersSubKeyNames(@"Software\Microsoft\Windows\CurrentVersion\Run"));
             ScanPaths.AddRange
-                (HelpfulClass.GetUsersSubKeyNames(@"Software\Microsoft\Windows NT\CurrentVersion\Windows\RunOnce"));
+                (HelpfulClass.GetUsersSubKeyNames(@"Software\Microsoft\Windows\CurrentVersion\RunOnce"));
             ScanPaths.AddRange
-                (HelpfulClass.GetUsersSubKeyNames(@"Software\Microsoft\Windows NT\CurrentVersion\Windows\RunOnceEx"));
+                (HelpfulClass.GetUsersSubKeyNames(@"Software\Microsoft\Windows\CurrentVersion\RunOnceEx"));
             if (HelpfulClass.IsWinX64)
             {
                 if (HelpfulClass.Is64BitProcess)
@@ -62,11 +62,11 @@ namespace RegistryCleaner.Scaners
                     ScanPaths.Add(
                      @"Software\Wow6432Node\Microsoft\Windows NT\CurrentVersion\Windows\load");
                     ScanPaths.Add(
-                     @"Software\Wow6432Node\Microsoft\Windows NT\CurrentVersion\Windows\Run");
+                     @"Software\Wow6432Node\Microsoft\Windows\CurrentVersion\Run");
                     ScanPaths.Add(
-                     @"Software\Wow6432Node\Microsoft\Windows NT\CurrentVersion\Windows\RunOnce");
+                     @"Software\Wow6432Node\Microsoft\Windows\CurrentVersion\RunOnce");
                     ScanPaths.Add(
-                     @"Software\Wow6432Node\Microsoft\Windows NT\CurrentVersion\Windows\RunOnceEx");
+                     @"Software\Wow6432Node\Microsoft\Windows\CurrentVersion\RunOnceEx");
                     ScanPaths.AddRange
                         (HelpfulClass.GetUsersSubKeyNames(@"Software\Wow6432Node\Microsoft\Windows NT\CurrentVersion\Winlogon"));
                     ScanPaths.AddRange
@@ -78,11 +78,11 @@ namespace RegistryCleaner.Scaners
                     ScanPaths.AddRange
                         (HelpfulClass.GetUsersSubKeyNames(@"Software\Wow6432Node\Microsoft\Windows NT\CurrentVersion\Windows\load"));
                     ScanPaths.AddRange
-                        (HelpfulClass.GetUsersSubKeyNames(@"Software\Wow6432Node\Microsoft\Windows NT\CurrentVersion\Windows\Run"));
+                        (HelpfulClass.GetUsersSubKeyNames(@"Software\Wow6432Node\Microsoft\Windows\CurrentVersion\Run"));
                     ScanPaths.AddRange
-                        (HelpfulClass.GetUsersSubKeyNames(@"Software\Wow6432Node\Microsoft\Windows NT\CurrentVersion\Windows\RunOnce"));
+                        (HelpfulClass.GetUsersSubKeyNames(@"Software\Wow6432Node\Microsoft\Windows\CurrentVersion\RunOnce"));
                     ScanPaths.AddRange
-                        (HelpfulClass.GetUsersSubKeyNames(@"Software\Wow6432Node\Microsoft\Windows NT\CurrentVersion\Windows\RunOnceEx"));
+                        (HelpfulClass.GetUsersSubKeyNames(@"Software\Wow6432Node\Microsoft\Windows\CurrentVersion\RunOnceEx"));
                 }
             }
         }
@@ -146,6 +146,9 @@ namespace RegistryCleaner.Scaners
                 try
                 {
                     str_Raw = key_Startup.GetValue(str_ValueName) as string;
+                    if (str_Raw == null || (str_Raw.Length > 0 && str_Raw.IndexOfAny(new[] { '\\', '.' }) < 0))
+                        continue; // число или слово настройки (Winlogon): файла в нём нет
+                    str_Raw = str_Raw.TrimEnd(','); // Userinit: список через запятую
                     if (string.IsNullOrEmpty(str_Raw))
                     { // если значение пусто
                         _helpfulClass.AddNewRegKeyError(ScanersEnum.StartupFiles, ScanerValue,

@@ -22,7 +22,7 @@ namespace RegistryCleaner.Scaners
         public SystemDrivers(RegScannerMasterClass regScannerMasterClass)
             : base(regScannerMasterClass)
         {
-            ScanPaths.Add(@"System\CurrentControlSet\Services");
+            ScanPaths.Add(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Drivers32");
         }
         #endregion
 
