@@ -58,23 +58,21 @@ namespace EmbeddedStrings
                     ICryptoTransform des_transform = descsp.CreateDecryptor();
 
                     int inputBlockSize = des_transform.InputBlockSize;
-                    int x = des_transform.OutputBlockSize;
 
                     byte[] output_block = new byte[des_transform.OutputBlockSize];
                     byte[] input_block = new byte[des_transform.InputBlockSize];
 
                     int i = (int)_baseStream.Position;
-                    int b2;
                     while ((i + inputBlockSize) < _baseStream.Length)
                     {
-                        b2 = _baseStream.Read(input_block, 0, inputBlockSize);
-                        int i2 = des_transform.TransformBlock(input_block, 0, inputBlockSize, output_block, 0);
-                        memoryStreamDES.Write(output_block, 0, i2);
+                        _baseStream.Read(input_block, 0, inputBlockSize);
+                        int bytesDecrypted = des_transform.TransformBlock(input_block, 0, inputBlockSize, output_block, 0);
+                        memoryStreamDES.Write(output_block, 0, bytesDecrypted);
 
                         i += inputBlockSize;
                     }
 
-                    b2 = _baseStream.Read(input_block, 0, (int)(_baseStream.Length - i));
+                    _baseStream.Read(input_block, 0, (int)(_baseStream.Length - i));
                     byte[] final_block = des_transform.TransformFinalBlock(input_block, 0, (int)(_baseStream.Length - i));
                     memoryStreamDES.Write(final_block, 0, final_block.Length);
 

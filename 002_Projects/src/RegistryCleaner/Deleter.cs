@@ -47,10 +47,9 @@ namespace RegistryCleaner
             RegInfo wrapper = key.UIWrapper;
             if (wrapper != null && wrapper.Delete == true)
             {
-                var result = DeleteRegistryKey(key.BaseKey, key.SubKey, key.ValueName);
-                if (result)
+                if (DeleteRegistryKey(key.BaseKey, key.SubKey, key.ValueName))
                 {
-                    bool removeResult = HelpfulClass.RegistryCleaner.Error.Remove(key);
+                    HelpfulClass.RegistryCleaner.Error.Remove(key);
                     if (ErrorDeleted != null)
                         ErrorDeleted(wrapper);
                 }
@@ -82,9 +81,9 @@ namespace RegistryCleaner
                 if (!String.IsNullOrEmpty(strLimitValue))
                 {
                     FieldInfo handle = regKey.GetType().GetField(EmbeddedStrings.StringTable.Get(403), BindingFlags.NonPublic | BindingFlags.Instance);
-                    var v2 = (SafeHandle)handle.GetValue(regKey);
+                    var keyHandle = (SafeHandle)handle.GetValue(regKey);
 
-                    int ikey = v2.DangerousGetHandle().ToInt32();
+                    int ikey = keyHandle.DangerousGetHandle().ToInt32();
                     DeleteRegistryKeyValue(ikey, strLimitValue);
                 }
                 else //if delete all
@@ -153,7 +152,7 @@ namespace RegistryCleaner
             if (hKey != 0)
             {
                 strName = (strName.ToUpper().CompareTo(EmbeddedStrings.StringTable.Get(579)) == 0) ? "" : strName;
-                int retValue = RegDeleteValueA(hKey, strName);    
+                RegDeleteValueA(hKey, strName);
             }
         }
 

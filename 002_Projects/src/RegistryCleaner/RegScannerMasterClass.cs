@@ -182,7 +182,7 @@ namespace RegistryCleaner
                 {
                     if (ScaningThread != null)
                     {
-                        bool b = ScaningThread.Join(TimeOfReaction);
+                        ScaningThread.Join(TimeOfReaction);
                     }
                 }
         }
@@ -329,7 +329,7 @@ namespace RegistryCleaner
             StopCleaning();
             CleaningThread = new Thread(CleaningThreadMethod);
             CleanerIsOnWorkingState = true;
-                CleaningThread.Start(controller as object);
+                CleaningThread.Start(controller);
             
         }
         public void PauseCleaning()
@@ -404,7 +404,7 @@ namespace RegistryCleaner
         {
             if (RestoringThread != null)
             {
-                bool b = RestoringThread.Join(TimeOfReaction);
+                RestoringThread.Join(TimeOfReaction);
             }
 
         }
@@ -448,19 +448,19 @@ namespace RegistryCleaner
         }
 
 
-        private void RestoringThreadMethod(object BackupFileName)
+        private void RestoringThreadMethod(object backupFileNameObject)
         {
-            string s = BackupFileName as string;
-            if (s == null)
+            string backupFileName = backupFileNameObject as string;
+            if (backupFileName == null)
             {
                 return;
             }
 
-            if (string.IsNullOrEmpty(s))
+            if (string.IsNullOrEmpty(backupFileName))
             {
                 return;
             }
-            Restorer.Restore(s);
+            Restorer.Restore(backupFileName);
             if (RestoringComplited != null)
             {
                 RestoringComplited();
@@ -493,7 +493,7 @@ namespace RegistryCleaner
         {
             while (!ScanerIsOnWorkingState && !CleanerIsOnWorkingState && !RestorerIsOnWorkingState)
             {
-                bool b = Thread.CurrentThread.Join(TimeOfReaction);
+                Thread.CurrentThread.Join(TimeOfReaction);
             }
         }
 

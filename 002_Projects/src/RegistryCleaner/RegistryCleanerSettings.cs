@@ -19,18 +19,18 @@ namespace RegistryCleaner
             get { 
                 if (_default == null)
                 {
-                    string RegistryCleanerSettingsDirectory = String.Format(EmbeddedStrings.StringTable.Get(728), Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles));
-                    string backupDirectory = String.Format(EmbeddedStrings.StringTable.Get(767), RegistryCleanerSettingsDirectory);
+                    string settingsDirectory = String.Format(EmbeddedStrings.StringTable.Get(728), Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles));
+                    string backupDirectory = String.Format(EmbeddedStrings.StringTable.Get(767), settingsDirectory);
                     
-                    if(!Directory.Exists(RegistryCleanerSettingsDirectory))
-                        Directory.CreateDirectory(RegistryCleanerSettingsDirectory);
+                    if(!Directory.Exists(settingsDirectory))
+                        Directory.CreateDirectory(settingsDirectory);
                     
                     if (!Directory.Exists(backupDirectory))
                         Directory.CreateDirectory(backupDirectory);
 
                     _default = new RegistryCleanerSettings
                                    {
-                                       _registryCleanerSettingsDirectory = RegistryCleanerSettingsDirectory,
+                                       _registryCleanerSettingsDirectory = settingsDirectory,
                                        _backupDirectory = backupDirectory,
                                        _backupFile = "",
                                        _needToDeleteBackupFile = true,

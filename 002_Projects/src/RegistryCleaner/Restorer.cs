@@ -26,12 +26,12 @@ namespace RegistryCleaner
             if (!allBackupFiles.Exists(x => x.Name == backupFileName)) return;
             var file = allBackupFiles.Find(x => x.Name == backupFileName);
 
-            var dc = new DinoComparer();
+            var comparer = new FileNameComparer();
 
-            allBackupFiles.RemoveAll(x => dc.Compare(x, file) == -1);
+            allBackupFiles.RemoveAll(x => comparer.Compare(x, file) == -1);
                             
 
-            allBackupFiles.Sort(new DinoComparer());
+            allBackupFiles.Sort(new FileNameComparer());
 
             while (allBackupFiles.Count > 0)
             {
@@ -113,9 +113,9 @@ namespace RegistryCleaner
             }
         }
 
-        #region Nested type: DinoComparer
+        #region Nested type: FileNameComparer
 
-        private class DinoComparer : IComparer<FileInfo>
+        private class FileNameComparer : IComparer<FileInfo>
         {
             #region IComparer<FileInfo> Members
 

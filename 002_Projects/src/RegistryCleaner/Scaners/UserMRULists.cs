@@ -36,14 +36,14 @@ namespace RegistryCleaner.Scaners
         {
             bool retVal = true;
             Logger.Log("Scaner Start: " + ScanerValue);
-            retVal &= clearMUICash();
+            retVal &= clearMUICache();
             retVal &= clearOpenSaveMRU();
             retVal &= clearExplorerDocs();
             Logger.Log("Scaner Complited: " + ScanerValue);
             return retVal;
         }
 
-        public bool clearMUICash()
+        public bool clearMUICache()
         {
             foreach (string scanPath in ScanPaths)
             {

@@ -67,7 +67,7 @@ namespace RegistryCleaner.Scaners
                 if (!string.IsNullOrEmpty(FontFilename))
                     if (!HelpfulClass.FileExists(FontFilename))
                     {
-                        var file = string.Format(@"{0}\{1}", @FontsFolderPath, FontFilename);
+                        var file = string.Format(@"{0}\{1}", FontsFolderPath, FontFilename);
                         if (!File.Exists(file))
                             _helpfulClass.AddNewRegKeyError(ScanersEnum.WindowsFonts, ScanerValue, RegErrorTypes.MissingEXE8Dot3, key_Fonts.ToString(), valueName,valueName );
                     }
