@@ -48,17 +48,17 @@ namespace SearchHelper
 
             try
             {
-                ManagementObjectSearcher s = new ManagementObjectSearcher(@"\\.\root\CIMV2;SELECT Dependent FROM Win32_DependentService WHERE Antecedent=""Win32_BaseService.Name='"
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"\\.\root\CIMV2;SELECT Dependent FROM Win32_DependentService WHERE Antecedent=""Win32_BaseService.Name='"
                     + driverLoad.Replace(@"\", @"\\") + @"'""");
-                ManagementObjectCollection collection = s.Get();
+                ManagementObjectCollection collection = searcher.Get();
                 foreach (ManagementObject item in collection)
                 {
                     currentDriverLoad[0] = item["Dependent"].ToString();
-                    ManagementObjectCollection cc = item.GetRelated("Win32_Service");
-                    foreach (ManagementObject item1 in cc)
+                    ManagementObjectCollection services = item.GetRelated("Win32_Service");
+                    foreach (ManagementObject service in services)
                     {
-                        ManagementObjectCollection ccc = item1.GetRelated("Win32_Process");
-                        foreach (ManagementBaseObject process in ccc)
+                        ManagementObjectCollection processes = service.GetRelated("Win32_Process");
+                        foreach (ManagementBaseObject process in processes)
                         {
                             currentDriverLoad[1] = process["Caption"].ToString() + @"\";
                             return currentDriverLoad;
@@ -114,18 +114,18 @@ namespace SearchHelper
             };
             try
             {
-                string[] temp = Directory.GetDirectories(driveName + "\\", ".SES*",
+                string[] folders = Directory.GetDirectories(driveName + "\\", ".SES*",
                       SearchOption.TopDirectoryOnly);
-                topFolders.AddRange(temp);
+                topFolders.AddRange(folders);
 
-                temp = Directory.GetDirectories(driveName, "{????????-????-????-????-????????????}",
+                folders = Directory.GetDirectories(driveName, "{????????-????-????-????-????????????}",
                     SearchOption.TopDirectoryOnly);
 
-                foreach (string driPath in temp)
+                foreach (string folderPath in folders)
                 {
-                    if (Path.GetFileName(driPath).Length == 9)
+                    if (Path.GetFileName(folderPath).Length == 9)
                     {
-                        dirs.Add(Path.GetFileName(driPath));
+                        dirs.Add(Path.GetFileName(folderPath));
                     }
                 }
             }
@@ -139,7 +139,7 @@ namespace SearchHelper
             #region internal_finding_function
             Dictionary<string, List<FileInfo>> files_table = null;
             Dictionary<string, List<FileInfo>> directories_table = null;
-            Action<int> FILE_COUNT_FOUNDED = delegate(int count)
+            Action<int> onFileCountDetermined = delegate(int count)
             {
                 files_table = new Dictionary<string, List<FileInfo>>(count / 2);
                 directories_table = new Dictionary<string, List<FileInfo>>(count / 2);
@@ -148,19 +148,19 @@ namespace SearchHelper
 
             try
             {
-                string drive_p = driveName.TrimEnd('\\');
+                string drivePath = driveName.TrimEnd('\\');
 
-                DriveInfo DI = new DriveInfo(drive_p);
-                var reader = FileSystemReaderManager.GetFileSystemReader(DI);
-                reader.FileCountDetermined += FILE_COUNT_FOUNDED;
+                DriveInfo drive = new DriveInfo(drivePath);
+                var reader = FileSystemReaderManager.GetFileSystemReader(drive);
+                reader.FileCountDetermined += onFileCountDetermined;
                 int count = reader.FindFiles();
 
                 if (count < 0)
                     return;
 
-                foreach (var priv in reader.Files.Values)
+                foreach (var entries in reader.Files.Values)
                 {
-                    foreach (var fi in priv)
+                    foreach (var fi in entries)
                     {
                         if (fi.IsDirectory)
                             AddEntry(directories_table, fi);
@@ -184,13 +184,13 @@ namespace SearchHelper
                     DirectoriesToDelete.Add(item.FullPath.ToLower());
 
                     var list = new List<string>();
-                    foreach (KeyValuePair<string, ulong> item2 in FindFilesInDir(item, ref list))
+                    foreach (KeyValuePair<string, ulong> file in FindFilesInDir(item, ref list))
                     {
-                        long value2 = (long)item2.Value;
-                        if (CleanTrashes.ContainsKey(item2.Key.ToLower()))
+                        long size = (long)file.Value;
+                        if (CleanTrashes.ContainsKey(file.Key.ToLower()))
                             continue; // already found in an outer folder or by its name
-                        CleanTrashes.Add(item2.Key.ToLower(), value2);
-                        TrashSize += value2;
+                        CleanTrashes.Add(file.Key.ToLower(), size);
+                        TrashSize += size;
                     }
 
                     DirectoriesToDelete.AddRange(list);
@@ -204,19 +204,19 @@ namespace SearchHelper
                         List<FileInfo> found;
                         if (directories_table.TryGetValue(name.ToLower(), out found))
                         {
-                            foreach (FileInfo item1 in found)
+                            foreach (FileInfo folder in found)
                             {
-                                if ((string.Compare(item1.FullPath, item, true) == 0))
+                                if ((string.Compare(folder.FullPath, item, true) == 0))
                                 {
                                     var list = new List<string>();
 
-                                    foreach (KeyValuePair<string, ulong> item2 in FindFilesInDir(item1, ref list))
+                                    foreach (KeyValuePair<string, ulong> file in FindFilesInDir(folder, ref list))
                                     {
-                                        long value2 = (long)item2.Value;
-                                        if (CleanTrashes.ContainsKey(item2.Key))
+                                        long size = (long)file.Value;
+                                        if (CleanTrashes.ContainsKey(file.Key))
                                             continue;
-                                        CleanTrashes.Add(item2.Key, value2);
-                                        TrashSize += value2;
+                                        CleanTrashes.Add(file.Key, size);
+                                        TrashSize += size;
                                     }
 
                                     DirectoriesToDelete.AddRange(list);
@@ -367,30 +367,30 @@ namespace SearchHelper
             }
 
             List<string> foundedFiles = new List<string>();
-            AutoResetEvent FilesAdded = new AutoResetEvent(false);
+            AutoResetEvent filesAdded = new AutoResetEvent(false);
             bool isIo = true;
-            Thread t = null;
+            Thread searchThread = null;
             if (sarchFiles)
             {
-                t = new Thread(delegate()
+                searchThread = new Thread(delegate()
                 {
-                    Common.ManagedFileIO.FillListWithFileNames(ref foundedFiles, root, "*", FilesAdded, true,
+                    Common.ManagedFileIO.FillListWithFileNames(ref foundedFiles, root, "*", filesAdded, true,
                                                                true);
                 });
             }
             else
             {
-                t = new Thread(delegate()
+                searchThread = new Thread(delegate()
                 {
-                    Common.ManagedFileIO.FillListWithDirectoryNames(ref foundedFiles, root, "*", FilesAdded);
+                    Common.ManagedFileIO.FillListWithDirectoryNames(ref foundedFiles, root, "*", filesAdded);
                 });
             }
 
-            t.IsBackground = true;
-            t.Start();
-            while (t.IsAlive || isIo || foundedFiles.Count > 0)
+            searchThread.IsBackground = true;
+            searchThread.Start();
+            while (searchThread.IsAlive || isIo || foundedFiles.Count > 0)
             {
-                if (isIo || foundedFiles.Count > 0 || FilesAdded.WaitOne(100, true))
+                if (isIo || foundedFiles.Count > 0 || filesAdded.WaitOne(100, true))
                 {
                     isIo = false;
                     string[] collected;
@@ -434,10 +434,9 @@ namespace SearchHelper
             cleaningThread = new Thread(delegate()
                                             {
                                                 cleaningInProgress = true;
-                                                bool DSBreacted = false, TrashesBreached = false;
+                                                bool deleteBreached = false, trashesBreached = false;
                                                 long cleanedSize = 0;
                                                 int cleanedCount = 0;
-                                                long foldTrashCleanedSize = 0;
                                                 double lastProgressPercent = 0.0;
                                                 foreach (KeyValuePair<string, long> item in CleanTrashes)
                                                 {
@@ -445,7 +444,7 @@ namespace SearchHelper
                                                     {
                                                         if (item.Value > availableSize)
                                                         {
-                                                            TrashesBreached = true;
+                                                            trashesBreached = true;
                                                             continue;
                                                         }
                                                     }
@@ -457,10 +456,9 @@ namespace SearchHelper
                                                         cleanedCount++;
                                                     }
                                                     else
-                                                        DSBreacted = true;
+                                                        deleteBreached = true;
 
-                                                    long currentClened = foldTrashCleanedSize + cleanedSize;
-                                                    double progressPercent = (TrashSize > 0) ? ((double)currentClened * 95 / (double)TrashSize) : 95;
+                                                    double progressPercent = (TrashSize > 0) ? ((double)cleanedSize * 95 / TrashSize) : 95;
                                                     if (progressPercent - lastProgressPercent >= 0.5)
                                                     {
                                                         if (CleanProgressChanged != null)
@@ -483,7 +481,7 @@ namespace SearchHelper
                                                 if (CleanProgressChanged != null)
                                                     CleanProgressChanged(100);
                                                 if (CleanFinished != null)
-                                                    CleanFinished(cleanedSize, cleanedCount, TrashesBreached, DSBreacted);
+                                                    CleanFinished(cleanedSize, cleanedCount, trashesBreached, deleteBreached);
                                                 cleaningInProgress = false;
                                             });
             cleaningThread.IsBackground = true;

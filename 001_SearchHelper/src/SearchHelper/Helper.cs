@@ -30,9 +30,9 @@ namespace SearchHelper
 		/// <returns>A string value</returns>
 		public static string GetIniValue(string filename, string section, string paramName)
 		{
-			string temp = new string(' ', 255);
-			int retSize = GetPrivateProfileString(section, paramName, "", temp, 255, filename);
-			return temp.Substring(0, retSize);
+			string buffer = new string(' ', 255);
+			int retSize = GetPrivateProfileString(section, paramName, "", buffer, 255, filename);
+			return buffer.Substring(0, retSize);
 		}
 
 		public static long GetSize(DirectoryInfo dirInfo)
@@ -174,8 +174,7 @@ namespace SearchHelper
 			string result = System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(value));
 
 			JsonTextParser parser = new JsonTextParser();
-			string _outString = parser.Parse(result).ToString();
-			return _outString;
+			return parser.Parse(result).ToString();
 		}
 	}
 }
