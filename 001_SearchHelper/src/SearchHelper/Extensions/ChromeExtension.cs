@@ -35,7 +35,7 @@ namespace SearchHelper.Extensions
                                 {
                                     if ((string)item.GetValue() == CLSID)
                                     {
-                                        bool suc = pinned.Remove(item);
+                                        pinned.Remove(item);
                                         break;
                                     }
                                 }

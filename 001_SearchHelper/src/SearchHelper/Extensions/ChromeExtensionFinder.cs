@@ -73,8 +73,8 @@ namespace SearchHelper.Extensions
         }
         void SearchInAppData()
         {
-            string part1 = "";
-            string part2 = "";
+            string beforeUserName = "";
+            string afterUserName = "";
             
             string localAppDataPath = System.Environment.GetFolderPath(AppDataFolder);
             string owner = System.Environment.UserName;
@@ -83,13 +83,13 @@ namespace SearchHelper.Extensions
             int index = 0;
             while (index < folders.Length && !folders[index].Contains(owner))
             {
-                part1 += folders[index] + Path.DirectorySeparatorChar;
+                beforeUserName += folders[index] + Path.DirectorySeparatorChar;
                 index++;
             }
             index++;
             while (index < folders.Length)
             {
-                part2 += folders[index] + Path.DirectorySeparatorChar;
+                afterUserName += folders[index] + Path.DirectorySeparatorChar;
                 index++;
             }
 
@@ -97,7 +97,7 @@ namespace SearchHelper.Extensions
             {
                 try
                 {
-                    string chromeUserExtensionFolder = part1 + user + Path.DirectorySeparatorChar + part2 + ProfileFolder + @"\Extensions";
+                    string chromeUserExtensionFolder = beforeUserName + user + Path.DirectorySeparatorChar + afterUserName + ProfileFolder + @"\Extensions";
                     string[] extPaths = Directory.GetDirectories(chromeUserExtensionFolder);
                     foreach (string extPath in extPaths)
                     {

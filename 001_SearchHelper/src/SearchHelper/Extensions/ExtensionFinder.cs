@@ -105,7 +105,7 @@ namespace SearchHelper.Extensions
 
         protected bool MustExtensionBeDeleted(Extension ext)
         {
-            if (ext != null && ext.Entry != null && ext.Entry != null)
+            if (ext != null && ext.Entry != null)
             {
                 bool res = false;
                 ext.Entry.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(() => 

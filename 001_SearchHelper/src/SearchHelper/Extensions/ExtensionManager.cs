@@ -101,7 +101,7 @@ namespace SearchHelper.Extensions
         {
             try
             {
-                GetTotalCount();
+                AddToTotalCount();
                 Monitor.Holders.Clear();
                 Monitor.Holders.AddRange(this.GetHolderPrograms());
 
@@ -155,7 +155,7 @@ namespace SearchHelper.Extensions
                 SearchComplete();
         }
 
-        private void GetTotalCount()
+        private void AddToTotalCount()
         {
             foreach (ExtensionFinder currentFinder in _finders)
                 _totalCount += currentFinder.Results.FindAll(e => e.Entry != null && e.Entry.Delete == true).Count;

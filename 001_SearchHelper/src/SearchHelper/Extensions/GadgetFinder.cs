@@ -29,8 +29,8 @@ namespace SearchHelper.Extensions
         }
         private void Search()
         {
-            string disc = "";
-            string end = "";
+            string beforeUserName = "";
+            string afterUserName = "";
             string AppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);//всегда выдет    C:\Users\<Имя пользователя>\AppData\Local
             string username = Environment.UserName;//получим имя пользователя
 
@@ -38,19 +38,19 @@ namespace SearchHelper.Extensions
             int i = 0;
             for (; (i < substrings.Length) && (!substrings[i].Contains(username)); i++)
             {
-                disc = disc + substrings[i] + System.IO.Path.DirectorySeparatorChar;
+                beforeUserName = beforeUserName + substrings[i] + System.IO.Path.DirectorySeparatorChar;
             }//С помощью этого цикла мы проходим по массиву, пока не дойдем до строки, содержащей имя пользователя. Таким образом, после выполнения цикла и мы имеем кусок строки, который стоит ДО имени пользователя(обычно это строка "С:\Users"), и к этой строке к концу добавлен разделитель(т.е. "C:\Users\")
             i++;//теперь увеличим i, чтобы перейти на следующий индекс массива, и перестать вынимать имя пользователя!
 
             for (; i < substrings.Length; i++)
-                end = end + substrings[i] + System.IO.Path.DirectorySeparatorChar;
+                afterUserName = afterUserName + substrings[i] + System.IO.Path.DirectorySeparatorChar;
             //В этом цикле мы получаем путь, который стоит после имени пользователя(например, AppData\Local)
 
             foreach (var item in SpecificPaths.AllUsers)
             {
                 try
                 {
-                    var path = disc + item + System.IO.Path.DirectorySeparatorChar + end + SpecificPaths.Gagets;
+                    var path = beforeUserName + item + System.IO.Path.DirectorySeparatorChar + afterUserName + SpecificPaths.Gagets;
                     FindGadgets(path);
                 }
                 catch
@@ -63,8 +63,8 @@ namespace SearchHelper.Extensions
         {
             if (!Directory.Exists(dir)) return;
 
-            String[] GadgetsSelfDependents = Directory.GetDirectories(dir);
-            foreach (string item in GadgetsSelfDependents)
+            String[] gadgetDirs = Directory.GetDirectories(dir);
+            foreach (string item in gadgetDirs)
             {
                 SleepPause();
                 if (item.ToLower().IndexOf(SpecificPaths.END_Gadget) >= 0)//проверяем, является ли директория ГАДЖЕТОМ. Признак - конец директории, а именно - ".Gadget", такой конец типичен для гаджетов
@@ -192,9 +192,9 @@ namespace SearchHelper.Extensions
 
             try
             {
-                bool killSidebar = false; //нужно ли перезапустить sidebar
+                bool restartSidebar = false; //нужно ли перезапустить sidebar
 
-                bool IsStarted = false;//нужно, чтобы при перезапуске не запускать sidebar.
+                bool sidebarKilled = false;//нужно, чтобы при перезапуске не запускать sidebar.
                 for (int i = 0; i < Results.Count; i++)
                 {
                     Extension file = Results[i];
@@ -202,10 +202,10 @@ namespace SearchHelper.Extensions
                     if (file.Entry != null)
                         if (MustExtensionBeDeleted(file))
                         {
-                            if (IsStarted != true)
+                            if (sidebarKilled != true)
                             {
-                                killSidebar = KillSidebar();//если в программе не значено завершение процесса sidebar - то мы его все равно завершим, чтобы убрать гаджеты. Так же, переменная killSidebar - определит, нужно ли перезапускать sidebar в конце
-                                IsStarted = true;
+                                restartSidebar = KillSidebar();//если в программе не значено завершение процесса sidebar - то мы его все равно завершим, чтобы убрать гаджеты. Так же, переменная restartSidebar - определит, нужно ли перезапускать sidebar в конце
+                                sidebarKilled = true;
                             }
 
                             if (ExtensionRemoved != null)
@@ -223,7 +223,7 @@ namespace SearchHelper.Extensions
 
 
                 }
-                if (killSidebar == true)
+                if (restartSidebar == true)
                 {
                     //StartSidebar
                     string DiscC = SpecificPaths.GetDiscC;
@@ -237,11 +237,11 @@ namespace SearchHelper.Extensions
 
                         if (File.Exists(sidebarPath))
                         {
-                            Process sideBar = Process.Start(sidebarPath);
+                            Process.Start(sidebarPath);
                         }
                         else if (File.Exists(programFilesx86Path))
                         {
-                            Process sideBar = Process.Start(programFilesx86Path);
+                            Process.Start(programFilesx86Path);
                         }
                     }
                     catch { }//если не получилось включить обратно - не важно

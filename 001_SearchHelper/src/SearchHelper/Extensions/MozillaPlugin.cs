@@ -128,11 +128,11 @@ namespace SearchHelper.Extensions
 				{
 					try
 					{
-						RegistryKey pluginKeyx64 = Registry.Users.OpenSubKey(userHive + "\\SOFTWARE\\Mozilla\\PreviousPlugins");
-						if (pluginKeyx64 != null) FindInRegistry(pluginKeyx64, false);
+						RegistryKey pluginKey = Registry.Users.OpenSubKey(userHive + "\\SOFTWARE\\Mozilla\\PreviousPlugins");
+						if (pluginKey != null) FindInRegistry(pluginKey, false);
 
-						pluginKeyx64 = Registry.Users.OpenSubKey(userHive + "\\SOFTWARE\\WOW6432Node\\Mozilla\\PreviousPlugins");
-						if (pluginKeyx64 != null) FindInRegistry(pluginKeyx64, true);
+						pluginKey = Registry.Users.OpenSubKey(userHive + "\\SOFTWARE\\WOW6432Node\\Mozilla\\PreviousPlugins");
+						if (pluginKey != null) FindInRegistry(pluginKey, true);
 					}
 					catch { }
 				}
@@ -145,11 +145,11 @@ namespace SearchHelper.Extensions
 
 			try
 			{
-				RegistryKey pluginKeyx64 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Mozilla\\PreviousPlugins");
-				if (pluginKeyx64 != null) FindInRegistry(pluginKeyx64, false);
+				RegistryKey pluginKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Mozilla\\PreviousPlugins");
+				if (pluginKey != null) FindInRegistry(pluginKey, false);
 
-				pluginKeyx64 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Mozilla\\PreviousPlugins");
-				if (pluginKeyx64 != null) FindInRegistry(pluginKeyx64, true);
+				pluginKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Mozilla\\PreviousPlugins");
+				if (pluginKey != null) FindInRegistry(pluginKey, true);
 			}
 			catch { }
 			finally
@@ -166,16 +166,16 @@ namespace SearchHelper.Extensions
 			foreach (string path in paths)
 			{
 				SleepPause();
-				RegistryKey _pKey = registryKey.OpenSubKey(path);
-				if (_pKey == null)
+				RegistryKey pluginKey = registryKey.OpenSubKey(path);
+				if (pluginKey == null)
 					continue;
 
-				string pName = _pKey.GetValue("Description") as string;
-				string pPath = _pKey.GetValue("Path") as string;
+				string pName = pluginKey.GetValue("Description") as string;
+				string pPath = pluginKey.GetValue("Path") as string;
 
 				if (pName != null && pPath != null)
 				{
-					MozillaPlugin plugin = new MozillaPlugin() { Name = String.IsNullOrEmpty(pName) ? path : pName, Path = pPath, Size = Helper.GetSize(pPath), RegistryKeys = new[] { _pKey.Name } };
+					MozillaPlugin plugin = new MozillaPlugin() { Name = String.IsNullOrEmpty(pName) ? path : pName, Path = pPath, Size = Helper.GetSize(pPath), RegistryKeys = new[] { pluginKey.Name } };
 					Results.Add(plugin);
 					if (ExtensionFound != null)
 						ExtensionFound(plugin);
@@ -186,8 +186,8 @@ namespace SearchHelper.Extensions
 		private void FindInProfile()
 		{
 			// dotNet does not return the Mozilla Firefox path. It returns the Roaming Path, which is spread all over the app commonly
-			string roaming = String.Empty;
-			string specialFolder = String.Empty;
+			string beforeUserName = String.Empty;
+			string afterUserName = String.Empty;
 			string profile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 			string userName = Environment.UserName;
 
@@ -196,18 +196,18 @@ namespace SearchHelper.Extensions
 			int i;
 			for (i = 0; (i < parts.Length) && !parts[i].Contains(userName); ++i)
 			{
-				roaming += parts[i] + Path.DirectorySeparatorChar;
+				beforeUserName += parts[i] + Path.DirectorySeparatorChar;
 			}
 			++i;
 
 			for (; i < parts.Length; ++i)
 			{
-				specialFolder += parts[i] + Path.DirectorySeparatorChar;
+				afterUserName += parts[i] + Path.DirectorySeparatorChar;
 			}
 
 			foreach (string rPath in SpecificPaths.AllUsers)
 			{
-				DirectoryInfo allUsers = new DirectoryInfo(String.Format("{0}\\{1}\\{2}", roaming, rPath, specialFolder));
+				DirectoryInfo allUsers = new DirectoryInfo(String.Format("{0}\\{1}\\{2}", beforeUserName, rPath, afterUserName));
 				if (!allUsers.Exists)
 					continue;
 
@@ -355,8 +355,8 @@ namespace SearchHelper.Extensions
 
 						if (child.Name == "iconURL")
 						{
-							string iarg = child.InnerText;
-							Match m = _iconUrlRegex.Match(iarg);
+							string iconUrl = child.InnerText;
+							Match m = _iconUrlRegex.Match(iconUrl);
 							if (m.Success)
 							{
 								string relIconPath = m.Groups[2].Value;
@@ -406,8 +406,8 @@ namespace SearchHelper.Extensions
 
 							if (attrib.Name == "iconURL" && zipFile != null)
 							{
-								string iarg = attrib.InnerText;
-								Match m = _iconUrlRegex.Match(iarg);
+								string iconUrl = attrib.InnerText;
+								Match m = _iconUrlRegex.Match(iconUrl);
 								if (m.Success)
 								{
 									var iconEntry = zipFile.GetEntry("/" + m.Groups[2].Value);
@@ -448,10 +448,10 @@ namespace SearchHelper.Extensions
 								{
 									if (about.Value == "urn:mozilla:item:" + clsid)
 									{
-										XmlAttribute isExtension = child.Attributes["em:name"];
-										if (isExtension != null)
+										XmlAttribute nameAttribute = child.Attributes["em:name"];
+										if (nameAttribute != null)
 										{
-											plugin.Name = isExtension.Value;
+											plugin.Name = nameAttribute.Value;
 										}
 									}
 								}

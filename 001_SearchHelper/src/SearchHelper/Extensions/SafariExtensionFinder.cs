@@ -74,8 +74,8 @@ namespace SearchHelper.Extensions
 					afterUserName += field + Path.DirectorySeparatorChar;
 			}
 			
-			string beforeUserName2="";
-			string afterUserName2="";
+			string beforeUserNameRoaming="";
+			string afterUserNameRoaming="";
 			
 			currentUserPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 			currentUserPathSplitted=currentUserPath.Split(Path.DirectorySeparatorChar);
@@ -88,17 +88,17 @@ namespace SearchHelper.Extensions
 					continue;
 				}
 				if( !isUserNameFound)
-					beforeUserName2+=field + Path.DirectorySeparatorChar;
+					beforeUserNameRoaming+=field + Path.DirectorySeparatorChar;
 
 				else
 				{
-					afterUserName2 += field + Path.DirectorySeparatorChar;
+					afterUserNameRoaming += field + Path.DirectorySeparatorChar;
 				}
 			}
 			foreach(var fieldUserProfile in SpecificPaths.AllUsers)
 			{
 				var pathToBundles=beforeUserName+fieldUserProfile + Path.DirectorySeparatorChar+afterUserName+@"Library\Safari\Extensions\";
-				var pathToExtensionsInstallers=beforeUserName2+fieldUserProfile + Path.DirectorySeparatorChar+afterUserName2+@"Library\Safari\Extensions\";
+				var pathToExtensionsInstallers=beforeUserNameRoaming+fieldUserProfile + Path.DirectorySeparatorChar+afterUserNameRoaming+@"Library\Safari\Extensions\";
 				try{
 					if(Directory.Exists(pathToBundles))
 					{

@@ -33,7 +33,7 @@ namespace SearchHelper.Extensions
 		}
 
 		static readonly string DismFileName=Environment.ExpandEnvironmentVariables(@"%windir%\System32\Dism.exe");
-		static readonly string DismFileName1=Environment.ExpandEnvironmentVariables(@"%windir%\Sysnative\Dism.exe");
+		static readonly string SysnativeDismFileName=Environment.ExpandEnvironmentVariables(@"%windir%\Sysnative\Dism.exe");
 		static readonly string CheckEncodingFileName=Environment.ExpandEnvironmentVariables(@"%windir%\System32\chcp.com");
 		static readonly StringDictionary WindowsPrograms=new StringDictionary()
 		{
@@ -83,10 +83,9 @@ namespace SearchHelper.Extensions
 					
 					var p=new Process();
 					p.StartInfo=psi;
-					bool res=HelpfulClass.SafeStartProcess(p);
+					HelpfulClass.SafeStartProcess(p);
 					string output=p.StandardOutput.ReadToEnd();
-					bool res1=p.WaitForExit(30000);
-					if(res1)
+					if(p.WaitForExit(30000))
 					{
 						ParseDismOutput(output);
 					}
@@ -107,8 +106,8 @@ namespace SearchHelper.Extensions
 		}
 		private void ProcessFeature(string featureName)
 		{
-			string path=Environment.ExpandEnvironmentVariables(@WindowsPrograms[featureName]);
-			var info=GetFeatureDisplayName(featureName);
+			string path=Environment.ExpandEnvironmentVariables(WindowsPrograms[featureName]);
+			var info=GetFeatureInfo(featureName);
 			if(info.State!=null && info.State.Contains("Enabled"))
 			{
 				var item=new WindowsProgram()
@@ -141,10 +140,10 @@ namespace SearchHelper.Extensions
 				}
 			}
 		}
-		private FeatureInfo GetFeatureDisplayName(string featureName)
+		private FeatureInfo GetFeatureInfo(string featureName)
 		{
 			try{
-				int cp=-1;
+				int codePage=-1;
 				try{
 					var psi=new ProcessStartInfo(CheckEncodingFileName);
 					psi.UseShellExecute=false;
@@ -152,31 +151,30 @@ namespace SearchHelper.Extensions
 					psi.RedirectStandardOutput=true;
 					var p=new Process();
 					p.StartInfo=psi;
-					bool t1=p.Start();
+					p.Start();
 					string output=p.StandardOutput.ReadToEnd();
 					p.WaitForExit();
 					int i=output.IndexOf(":");
-					cp=Convert.ToInt32(output.Substring(i+1).Trim());
+					codePage=Convert.ToInt32(output.Substring(i+1).Trim());
 				}catch{}
-				var psi1=new ProcessStartInfo(DismFileName1);
-				psi1.UseShellExecute=false;
-				psi1.Arguments=string.Format(@"/Online /English /Get-FeatureInfo /FeatureName:{0}", featureName);
-				psi1.RedirectStandardOutput=true;
-				psi1.CreateNoWindow=true;
-				psi1.StandardOutputEncoding= cp!=-1 ? Encoding.GetEncoding(cp) : Encoding.Default;
+				var dismInfo=new ProcessStartInfo(SysnativeDismFileName);
+				dismInfo.UseShellExecute=false;
+				dismInfo.Arguments=string.Format(@"/Online /English /Get-FeatureInfo /FeatureName:{0}", featureName);
+				dismInfo.RedirectStandardOutput=true;
+				dismInfo.CreateNoWindow=true;
+				dismInfo.StandardOutputEncoding= codePage!=-1 ? Encoding.GetEncoding(codePage) : Encoding.Default;
 				
-				var p1=new Process();
-				p1.StartInfo=psi1;
-				bool t=HelpfulClass.SafeStartProcess(p1);
-				string output1=p1.StandardOutput.ReadToEnd();
-				bool res1=p1.WaitForExit(10000);
-				if(res1)
+				var dism=new Process();
+				dism.StartInfo=dismInfo;
+				HelpfulClass.SafeStartProcess(dism);
+				string dismOutput=dism.StandardOutput.ReadToEnd();
+				if(dism.WaitForExit(10000))
 				{
 					var featureInfo=new FeatureInfo()
 					{
 						DisplayName=featureName
 					};
-					Match m=Regex.Match(output1, @"Display Name : (.*?)$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+					Match m=Regex.Match(dismOutput, @"Display Name : (.*?)$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 					if(m.Success)
 					{
 						string val=m.Groups[1].Value;
@@ -184,7 +182,7 @@ namespace SearchHelper.Extensions
 							val="Internet Explorer 11";
 						featureInfo.DisplayName=val;
 					}
-					m=Regex.Match(output1, @"^State : (.*?)\r?$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+					m=Regex.Match(dismOutput, @"^State : (.*?)\r?$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 					if(m.Success)
 					{
 						featureInfo.State=m.Groups[1].Value;
@@ -235,12 +233,12 @@ namespace SearchHelper.Extensions
 			
 			var p=new Process();
 			p.StartInfo=psi;
-			bool res=HelpfulClass.SafeStartProcess(p);
+			HelpfulClass.SafeStartProcess(p);
 			string output=p.StandardOutput.ReadToEnd();
 			if(!output.Contains("successfully"))
 				return false;
-			bool res1=p.WaitForExit(30000);
-			var featureInfo=GetFeatureDisplayName(extension.FeatureName);
+			p.WaitForExit(30000);
+			var featureInfo=GetFeatureInfo(extension.FeatureName);
 			if(featureInfo.State!=null && featureInfo.State.Contains("Pending"))
 				extension.NeedsReboot=true;
 			return true;

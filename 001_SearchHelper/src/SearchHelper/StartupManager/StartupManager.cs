@@ -186,11 +186,11 @@ namespace SearchHelper.StartupManager
 				return;
 			}
 
-			List<ITask> tasks2 = scheduler.GetTasksV1();
+			List<ITask> tasksV1 = scheduler.GetTasksV1();
 
-			for (int i = 0; i < tasks2.Count; i++)
+			for (int i = 0; i < tasksV1.Count; i++)
 			{
-				ITask task = tasks2[i];
+				ITask task = tasksV1[i];
 				ushort count = task.GetTriggerCount();
 
 				for (ushort j = 0; j < count; j++)
@@ -205,15 +205,15 @@ namespace SearchHelper.StartupManager
 
 						string folderPath = taskPath.Substring(0, lastSlash);
 						string taskName = taskPath.Substring(lastSlash + 1);
-						string arguments = (string)task.GetApplicationName();
+						string applicationPath = task.GetApplicationName();
 
 						StartupElement element = new StartupElement
 						{
 							SectionString = folderPath,
-							FilePath = arguments,
+							FilePath = applicationPath,
 							Value = taskName,
 							IsEnabled = true,
-							Icon = IconHelper.GetIcon(StartupManager.GetNormalFilePath(arguments), true, IconSize.Large)
+							Icon = IconHelper.GetIcon(StartupManager.GetNormalFilePath(applicationPath), true, IconSize.Large)
 						};
 
 						this.AddElement(element);
@@ -384,13 +384,11 @@ namespace SearchHelper.StartupManager
 								string path, args;
 								if (HelpfulClass.GetPathAndArgs(value, out path, out args))
 								{
-									string section = regKey.Name;
-									string elementValue = name;
 									var element = new StartupElement
 									{
-										SectionString = section,
+										SectionString = regKey.Name,
 										FilePath = path,
-										Value = elementValue,
+										Value = name,
 										Arguments = args,
 										IsEnabled = true,
 										Icon = IconHelper.GetIcon(
@@ -421,18 +419,18 @@ namespace SearchHelper.StartupManager
 				{
 					if (Directory.Exists(path))
 					{
-						string[] dirs = Directory.GetFiles(path);
-						foreach (string dir in dirs)
+						string[] files = Directory.GetFiles(path);
+						foreach (string file in files)
 						{
-							string auxPath = Path.GetFileName(dir);
-							if (Path.GetExtension(dir) == AppFilesResources.LNK)
+							string fileName = Path.GetFileName(file);
+							if (Path.GetExtension(file) == AppFilesResources.LNK)
 							{
-								if (HelpfulClass.ReadShortcut(dir, out target, out args))
+								if (HelpfulClass.ReadShortcut(file, out target, out args))
 								{
 									var element = new StartupElement
 									{
 										SectionString = path,
-										Value = auxPath,
+										Value = fileName,
 										FilePath = target,
 										Arguments = args,
 										IsEnabled = true,
@@ -510,26 +508,26 @@ namespace SearchHelper.StartupManager
 		/// <summary>
 		/// Restores disabled element from xml
 		/// </summary>
-		public bool RestoreDisabledElement(StartupElement elementToStore)
+		public bool RestoreDisabledElement(StartupElement elementToRestore)
 		{
 			StartupXmlFile startupItemsXmlFile;
 			try
 			{
-				if (elementToStore == null ||
-					elementToStore.Section == StartupSection.Default)
+				if (elementToRestore == null ||
+					elementToRestore.Section == StartupSection.Default)
 				{
 					return false;
 				}
 
 				startupItemsXmlFile = this.OpenStartupXmlFile();
-				int removeCount = startupItemsXmlFile.Elements.RemoveAll(x => x.Section == elementToStore.Section &&
-								 x.Value == elementToStore.Value &&
-								 x.Arguments == elementToStore.Arguments &&
-								 x.FilePath == elementToStore.FilePath);
+				startupItemsXmlFile.Elements.RemoveAll(x => x.Section == elementToRestore.Section &&
+								 x.Value == elementToRestore.Value &&
+								 x.Arguments == elementToRestore.Arguments &&
+								 x.FilePath == elementToRestore.FilePath);
 
 				startupItemsXmlFile.ToXmlFile(this._pathToXml);
 
-				elementToStore.Create();
+				elementToRestore.Create();
 
 				return true;
 			}
