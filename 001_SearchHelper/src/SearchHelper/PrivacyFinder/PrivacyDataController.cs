@@ -20,12 +20,12 @@ namespace SearchHelper.PrivacyFinder
         }
         #endregion
 
-        #region private void OnPopertyChanged(string propName)
+        #region private void OnPropertyChanged(string propName)
         /// <summary>
         /// Упор. пор. событие изменения данных
         /// </summary>
         /// <param name="propName">Имя изменившегося свойства</param>
-        private void OnPopertyChanged(string propName)
+        private void OnPropertyChanged(string propName)
         {
             // как обычно...
             if (PropertyChanged != null)
@@ -43,15 +43,15 @@ namespace SearchHelper.PrivacyFinder
         {
             get
             {
-                double res = 0;
+                double selectedScore = 0;
                 // определяем, выделен ли каждый из поисковиков
-                foreach (IPrivacyInfoFinder fndr in Finders)
+                foreach (IPrivacyInfoFinder finder in Finders)
                 {
-                    if (fndr.FullDelete == true && ((PrivacyInfoFinderBase)fndr).HasNotEmptyRecords) res += 1.0;
-                    else if (fndr.FullDelete == null && ((PrivacyInfoFinderBase)fndr).HasNotEmptyRecords) res += 0.5;
+                    if (finder.FullDelete == true && ((PrivacyInfoFinderBase)finder).HasNotEmptyRecords) selectedScore += 1.0;
+                    else if (finder.FullDelete == null && ((PrivacyInfoFinderBase)finder).HasNotEmptyRecords) selectedScore += 0.5;
                 }
-                if (res == 0) return false;
-                else if (res == Finders.Count) return true;
+                if (selectedScore == 0) return false;
+                else if (selectedScore == Finders.Count) return true;
                 else return null;
             }
             set
@@ -60,17 +60,17 @@ namespace SearchHelper.PrivacyFinder
                 if (!SetterFromChild)
                 {
                     // тогда обрабатываем каждый из детей
-                    foreach (IPrivacyInfoFinder fndr in Finders)
+                    foreach (IPrivacyInfoFinder finder in Finders)
                     {
-                        var priv_fndr = fndr as PrivacyInfoFinderBase;
+                        var finderBase = finder as PrivacyInfoFinderBase;
 
-                        priv_fndr.ChangeFromParent = true;
-                        fndr.FullDelete = value;
-                        priv_fndr.ChangeFromParent = false;
+                        finderBase.ChangeFromParent = true;
+                        finder.FullDelete = value;
+                        finderBase.ChangeFromParent = false;
                     }
                 }
                 // событие
-                OnPopertyChanged("DeleteAllFinders");
+                OnPropertyChanged("DeleteAllFinders");
             }
         }
         #endregion // public bool? DeleteAllFinders
@@ -172,10 +172,10 @@ namespace SearchHelper.PrivacyFinder
 
             // Prepare erase:
             Monitor.Holders.Clear();
-            foreach (IPrivacyInfoFinder fndr in Finders)
+            foreach (IPrivacyInfoFinder finder in Finders)
             {
                 bool processHolder = false;
-                foreach (PrivacyInfoRecord record in fndr.Records)
+                foreach (PrivacyInfoRecord record in finder.Records)
                 {
                     foreach (IInfoPath info in record.Paths)
                     {
@@ -193,7 +193,7 @@ namespace SearchHelper.PrivacyFinder
                         }
                     }
                 }
-                if (processHolder) Monitor.Holders.Add(fndr.GetHolderProgram());
+                if (processHolder) Monitor.Holders.Add(finder.GetHolderProgram());
             }
 
             Monitor.Start(1000); // heart monitor start

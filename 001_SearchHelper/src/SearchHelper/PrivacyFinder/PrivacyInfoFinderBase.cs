@@ -49,16 +49,11 @@ namespace SearchHelper.PrivacyFinder
             get
             {
                 double selected = 0;
-                double notEmpty = 0;
                 foreach (var record in _records)
                 {
                     if (record.Delete)
                     {
                         ++selected;
-                    }
-                    if (record.Paths.Count>0)
-                    {
-                        ++notEmpty;
                     }
                 }
 
@@ -94,17 +89,17 @@ namespace SearchHelper.PrivacyFinder
                 if (Parent != null && !ChangeFromParent)
                 {
                     Parent.SetterFromChild = true;
-                    double myCounter = 0;
+                    double selectedScore = 0;
                     foreach (var privacyInfoFinder in Parent.Finders)
                     {
                         if (privacyInfoFinder.FullDelete == true)
-                            ++ myCounter;
+                            ++ selectedScore;
                         else if (privacyInfoFinder.FullDelete == null)
-                            myCounter += 0.5;
+                            selectedScore += 0.5;
                     }
-                    if (myCounter == 0)
+                    if (selectedScore == 0)
                         Parent.DeleteAllFinders = false;
-                    else if (myCounter == Parent.Finders.Count)
+                    else if (selectedScore == Parent.Finders.Count)
                         Parent.DeleteAllFinders = true;
                     else
                         Parent.DeleteAllFinders = null;

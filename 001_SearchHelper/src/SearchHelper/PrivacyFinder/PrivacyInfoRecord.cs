@@ -125,13 +125,13 @@ namespace SearchHelper.PrivacyFinder
                     // parent for (!) does not have the focus
                     // so we can change finder ourselves using the records in it
 
-                    double thisIsTrue = 0;
+                    double selectedCount = 0;
                     foreach (PrivacyInfoRecord record in Parent.Records)
                     {
-                        if (record.Delete) thisIsTrue++;
+                        if (record.Delete) selectedCount++;
                     }
-                    if (thisIsTrue == 0) (Parent as PrivacyInfoFinderBase).FullDelete = false;
-                    else if (thisIsTrue == Parent.Records.Count) (Parent as PrivacyInfoFinderBase).FullDelete = true;
+                    if (selectedCount == 0) (Parent as PrivacyInfoFinderBase).FullDelete = false;
+                    else if (selectedCount == Parent.Records.Count) (Parent as PrivacyInfoFinderBase).FullDelete = true;
                     else (Parent as PrivacyInfoFinderBase).FullDelete = null;
 
                     (Parent as PrivacyInfoFinderBase).SetterFromChild = false;
@@ -231,14 +231,14 @@ namespace SearchHelper.PrivacyFinder
                 expanded = false;
                 processing = new List<string>();
 
-                foreach (var path2 in paths)
+                foreach (var currentPath in paths)
                 {
-                    int i;
-                    if ((i = path2.IndexOf('*')) == -1)
+                    int wildcardIndex;
+                    if ((wildcardIndex = currentPath.IndexOf('*')) == -1)
                     {
-                        if (File.Exists(path2) || Directory.Exists(path2))
+                        if (File.Exists(currentPath) || Directory.Exists(currentPath))
                         {
-                            yield return new InfoPath(infoPathType, path2);
+                            yield return new InfoPath(infoPathType, currentPath);
                         }
                     }
                     else
@@ -247,21 +247,21 @@ namespace SearchHelper.PrivacyFinder
 
                         // папки
                         string folder = @"\";
-                        var folderIndex = path2.LastIndexOf('\\', i);
+                        var folderIndex = currentPath.LastIndexOf('\\', wildcardIndex);
                         if (folderIndex != -1)
                         {
-                            folder = path2.Substring(0, folderIndex + 1);
+                            folder = currentPath.Substring(0, folderIndex + 1);
                         }
                         // краёвые значения
                         string end = "";
 
                         // проверяем в конце ли файлы/папки
-                        var endIndex = path2.IndexOf('\\', i);
-                        if (endIndex != -1) end = path2.Substring(endIndex + 1);
+                        var endIndex = currentPath.IndexOf('\\', wildcardIndex);
+                        if (endIndex != -1) end = currentPath.Substring(endIndex + 1);
 
                         string match = endIndex != -1
-                            ? path2.Substring(folderIndex + 1, endIndex - folderIndex - 1)
-                            : path2.Substring(folderIndex + 1);
+                            ? currentPath.Substring(folderIndex + 1, endIndex - folderIndex - 1)
+                            : currentPath.Substring(folderIndex + 1);
 
                         if (!Directory.Exists(folder)) continue;
                         string[] directories, files;
@@ -289,9 +289,9 @@ namespace SearchHelper.PrivacyFinder
                         }
                         if (files.Length > 0)
                         {
-                            if (end == String.Empty) foreach (string fl in files)
+                            if (end == String.Empty) foreach (string file in files)
                             {
-                                yield return new InfoPath(infoPathType, fl);
+                                yield return new InfoPath(infoPathType, file);
                             }
                         }
                     }

@@ -47,17 +47,17 @@ namespace SearchHelper.PrivacyFinder.Finders
             PrivacyInfoRecord authorizationRecord = null;
             PrivacyInfoRecord historyRecord = null;
 
-            foreach(var carret in Records)
+            foreach(var record in Records)
             {
-                if(carret.InfoType == PrivacyInfoType.Authorization)
+                if(record.InfoType == PrivacyInfoType.Authorization)
                 {
-                    authorizationRecord = carret;
+                    authorizationRecord = record;
                     continue;
                 }
 
-                if(carret.InfoType == PrivacyInfoType.History)
+                if(record.InfoType == PrivacyInfoType.History)
                 {
-                    historyRecord = carret;
+                    historyRecord = record;
                 }
             }
 
@@ -92,20 +92,20 @@ namespace SearchHelper.PrivacyFinder.Finders
             {
                 lock (PrivacyDataSyncObj)
                 {
-                    IPStore secured = null;
-                    int hr = Win32.PStoreCreateInstance(out secured, IntPtr.Zero, IntPtr.Zero, 0);
-                    Guid keyGuid = new Guid();
-                    Guid itemType = new Guid();
-                    bool initialized = false;
+                    IPStore store = null;
+                    int hr = Win32.PStoreCreateInstance(out store, IntPtr.Zero, IntPtr.Zero, 0);
+                    Guid ieType = new Guid();
+                    Guid ieSubtype = new Guid();
+                    bool ieSubtypeFound = false;
                     IEnumPStoreTypes enumTypes;
-                    hr = secured.EnumTypes(PST_KEY.PST_KEY_CURRENT_USER, 0, out enumTypes);
-                    uint count = 0;
-                    Guid keyGuidTemp;
+                    hr = store.EnumTypes(PST_KEY.PST_KEY_CURRENT_USER, 0, out enumTypes);
+                    uint typesFetched = 0;
+                    Guid type;
                     do
                     {
                         try
                         {
-                            hr = enumTypes.Next(1, out keyGuidTemp, ref count);
+                            hr = enumTypes.Next(1, out type, ref typesFetched);
                         }
                         catch (FileNotFoundException)
                         {
@@ -119,14 +119,14 @@ namespace SearchHelper.PrivacyFinder.Finders
                         try
                         {
                             IEnumPStoreTypes subEnumTypes;
-                            hr = secured.EnumSubtypes(PST_KEY.PST_KEY_CURRENT_USER, ref keyGuidTemp, 0, out subEnumTypes);
-                            uint count2 = 0;
-                            Guid itemTypeTemp;
+                            hr = store.EnumSubtypes(PST_KEY.PST_KEY_CURRENT_USER, ref type, 0, out subEnumTypes);
+                            uint subtypesFetched = 0;
+                            Guid subtype;
                             do
                             {
                                 try
                                 {
-                                    hr = subEnumTypes.Next(1, out itemTypeTemp, ref count2);
+                                    hr = subEnumTypes.Next(1, out subtype, ref subtypesFetched);
                                 }
                                 catch (COMException)
                                 {
@@ -136,39 +136,39 @@ namespace SearchHelper.PrivacyFinder.Finders
                                 try
                                 {
                                     IntPtr typeInfo;
-                                    hr = secured.GetSubtypeInfo(PST_KEY.PST_KEY_CURRENT_USER, ref keyGuidTemp, ref itemTypeTemp, out typeInfo, 0);
+                                    hr = store.GetSubtypeInfo(PST_KEY.PST_KEY_CURRENT_USER, ref type, ref subtype, out typeInfo, 0);
                                     PST_TYPEINFO pti = (PST_TYPEINFO)Marshal.PtrToStructure(typeInfo, typeof(PST_TYPEINFO));
                                     if (string.Compare(IePrivacyInfoFinder.InternetExplorerSubTypeDisplayName, pti.szDisplayName, true) == 0)
                                     {
-                                        keyGuid = keyGuidTemp;
-                                        itemType = itemTypeTemp;
-                                        initialized = true;
+                                        ieType = type;
+                                        ieSubtype = subtype;
+                                        ieSubtypeFound = true;
                                     }
                                 }
                                 catch (COMException)
                                 {
                                 }
-                            } while (count2 != 0);
+                            } while (subtypesFetched != 0);
                         }
                         catch (COMException)
                         {
                         }
 
-                    } while (count != 0);
+                    } while (typesFetched != 0);
 
-                    if (initialized)
+                    if (ieSubtypeFound)
                     {
                         try
                         {
                             IEnumPStoreItems enumItems;
-                            hr = secured.EnumItems(PST_KEY.PST_KEY_CURRENT_USER, ref keyGuid, ref itemType, 0, out enumItems);
-                            uint count3 = 0;
+                            hr = store.EnumItems(PST_KEY.PST_KEY_CURRENT_USER, ref ieType, ref ieSubtype, 0, out enumItems);
+                            uint itemsFetched = 0;
                             string itemName;
                             do
                             {
                                 try
                                 {
-                                    hr = enumItems.Next(1, out itemName, ref count3);
+                                    hr = enumItems.Next(1, out itemName, ref itemsFetched);
                                 }
                                 catch (COMException)
                                 {
@@ -176,12 +176,12 @@ namespace SearchHelper.PrivacyFinder.Finders
                                 }
                                 try
                                 {
-                                    hr = secured.DeleteItem(PST_KEY.PST_KEY_CURRENT_USER, ref keyGuid, ref itemType, itemName, IntPtr.Zero, 0);
+                                    hr = store.DeleteItem(PST_KEY.PST_KEY_CURRENT_USER, ref ieType, ref ieSubtype, itemName, IntPtr.Zero, 0);
                                 }
                                 catch (COMException)
                                 {
                                 }
-                            } while (count3 != 0);
+                            } while (itemsFetched != 0);
                         }
                         catch (COMException)
                         {
@@ -199,7 +199,7 @@ namespace SearchHelper.PrivacyFinder.Finders
 
             try
             {
-                Process p = Process.Start(rundll32Path, ShellFoldersName.ClearDestinationsList);
+                Process.Start(rundll32Path, ShellFoldersName.ClearDestinationsList);
             }
             catch { }
         }
@@ -325,24 +325,20 @@ namespace SearchHelper.PrivacyFinder.Finders
         {
             try
             {
-                Guid _guid = new Guid(IECLSID.URLHistory);
-                Type _type = Type.GetTypeFromCLSID(_guid);
-                if (_type == null) { return false; }
+                Guid clsid = new Guid(IECLSID.URLHistory);
+                Type historyType = Type.GetTypeFromCLSID(clsid);
+                if (historyType == null) { return false; }
 
-                object _obj = null;
-                _obj = Activator.CreateInstance(_type);
-                IUrlHistoryStg2 _interface = (IUrlHistoryStg2)_obj;
-                _obj = null;
-                if (_interface == null) { return false; }
+                IUrlHistoryStg2 urlHistory = (IUrlHistoryStg2)Activator.CreateInstance(historyType);
+                if (urlHistory == null) { return false; }
 
                 try
                 {
-                    uint value = _interface.ClearHistory();
-                    return value == 0;
+                    return urlHistory.ClearHistory() == 0;
                 }
                 finally
                 {
-                    Marshal.FinalReleaseComObject(_interface);
+                    Marshal.FinalReleaseComObject(urlHistory);
                 }
             }
             catch { return false; }
