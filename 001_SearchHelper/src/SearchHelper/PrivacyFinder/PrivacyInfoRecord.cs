@@ -224,7 +224,7 @@ namespace SearchHelper.PrivacyFinder
             var path = Environment.ExpandEnvironmentVariables(pathPattern).
                 Replace(@"%UserAppDataLocal%", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
             var paths = new List<string> { path };
-            var processing = new List<string>();
+            List<string> processing;
             bool expanded;
             do
             {

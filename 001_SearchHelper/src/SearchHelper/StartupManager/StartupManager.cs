@@ -230,24 +230,22 @@ namespace SearchHelper.StartupManager
 
 			foreach (StartupElement elem in startupItemsXmlFile.Elements)
 			{
-				StartupElement element = elem;
-
 				try
 				{
-					if (this.StartupItemExists(element))
+					if (this.StartupItemExists(elem))
 					{
-						_elementsToRemove.Add(element);
+						_elementsToRemove.Add(elem);
 					}
 					else
 					{
 						var item = new StartupElement
 						{
-							SectionString = element.SectionString,
-							FilePath = element.FilePath,
-							Value = element.Value,
-							Arguments = element.Arguments,
+							SectionString = elem.SectionString,
+							FilePath = elem.FilePath,
+							Value = elem.Value,
+							Arguments = elem.Arguments,
 							IsEnabled = false,
-							Icon = IconHelper.GetIcon(StartupManager.GetNormalFilePath(element.FilePath), true, IconSize.Large)
+							Icon = IconHelper.GetIcon(StartupManager.GetNormalFilePath(elem.FilePath), true, IconSize.Large)
 						};
 
 						this.AddElement(item);
