@@ -73,6 +73,7 @@ namespace SearchHelper.Tests
 			SetValue(Registry.LocalMachine, WinlogonKey, _id + "text", "0 0 0");
 			SetValue(Registry.LocalMachine, WinlogonKey, _id + "list", _existing + ",");
 			SetValue(Registry.LocalMachine, RunKey, _id + "missing", "\"" + missing + "\" /start");
+			SetValue(Registry.LocalMachine, RunKey, _id + "bare", "nosuchprog" + _id + " -x"); // in no folder and no PATH folder
 			SetValue(Registry.LocalMachine, SharedDllsKey, missing, 1);
 			SetValue(Registry.LocalMachine, SharedDllsKey, _existing, 1);
 			SetValue(Registry.LocalMachine, Drivers32Key, _id + "missing", missing);
@@ -114,6 +115,7 @@ namespace SearchHelper.Tests
 			Assert.Contains(mine, e => e.Scanner == ScanersEnum.WindowsFonts && e.ValueName == _id + "missing");
 			Assert.Contains(mine, e => e.Scanner == ScanersEnum.StartupFiles && e.ValueName == _id + "missing" && e.RegKeyPath.EndsWith(WinlogonKey, StringComparison.OrdinalIgnoreCase));
 			Assert.Contains(mine, e => e.Scanner == ScanersEnum.StartupFiles && e.ValueName == _id + "missing" && e.RegKeyPath.EndsWith(RunKey, StringComparison.OrdinalIgnoreCase));
+			Assert.Contains(mine, e => e.Scanner == ScanersEnum.StartupFiles && e.ValueName == _id + "bare");
 			Assert.Contains(mine, e => e.Scanner == ScanersEnum.SharedDLLs && e.ValueName == Path.Combine(_folder, "missing.dll"));
 			Assert.Contains(mine, e => e.Scanner == ScanersEnum.SystemDrivers && e.ValueName == _id + "missing");
 			Assert.Contains(mine, e => e.Scanner == ScanersEnum.WindowsHelpFiles && e.ValueName == _id + "missing.hlp");
@@ -121,7 +123,7 @@ namespace SearchHelper.Tests
 			Assert.Contains(mine, e => e.Scanner == ScanersEnum.WindowsSounds && e.BaseKey == "HKEY_USERS");
 			Assert.Contains(mine, e => e.Scanner == ScanersEnum.ActivexComObjects
 				&& e.SubKey.IndexOf(_clsidMissing, StringComparison.OrdinalIgnoreCase) >= 0);
-			Assert.Equal(9, mine.Count);
+			Assert.Equal(10, mine.Count);
 			Assert.All(mine, e => Assert.True(e.UIWrapper.Delete));
 		}
 

@@ -146,8 +146,9 @@ namespace RegistryCleaner.Scaners
                 try
                 {
                     str_Raw = key_Startup.GetValue(str_ValueName) as string;
-                    if (str_Raw == null || (str_Raw.Length > 0 && str_Raw.IndexOfAny(new[] { '\\', '.' }) < 0))
-                        continue; // число или слово настройки (Winlogon): файла в нём нет
+                    if (str_Raw == null || (str_Raw.Length > 0 && str_Raw.IndexOfAny(new[] { '\\', '.' }) < 0
+                                            && key_Startup.Name.IndexOf(@"\Windows NT\", StringComparison.OrdinalIgnoreCase) >= 0))
+                        continue; // число или слово настройки (Winlogon, Windows): файла в нём нет
                     str_Raw = str_Raw.TrimEnd(','); // Userinit: список через запятую
                     if (string.IsNullOrEmpty(str_Raw))
                     { // если значение пусто
