@@ -117,5 +117,24 @@ namespace SearchHelper.Tests
 			manager.Load();
 			Assert.All(Group(manager).Elements, e => Assert.True(e.IsEnabled));
 		}
+
+		[Fact]
+		public void DisableKeepsTheEntryWhenTheXmlFileCannotBeWritten()
+		{
+			var manager = new Manager(Path.Combine(_folder, "missing", "disabled.xml"));
+			manager.Load();
+			StartupGroupedElement group = Group(manager);
+			manager.ToggleElementEnable(group);
+			Assert.True(group.IsEnabled);
+			Assert.Equal("\"" + _file + "\" /min --tray", ReadRun(_withArgs));
+			Assert.Equal(_file, ReadRun(_noArgs));
+		}
+
+		[Fact]
+		public void NormalFilePathDropsTheQuotesAndArguments()
+		{
+			Assert.Equal(@"C:\a b\app.exe", Manager.GetNormalFilePath("\"C:\\a b\\app.exe\" /min"));
+			Assert.Equal(@"C:\app.exe", Manager.GetNormalFilePath(@"C:\app.exe ""x"""));
+		}
 	}
 }

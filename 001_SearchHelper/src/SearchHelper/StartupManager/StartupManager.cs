@@ -49,10 +49,16 @@ namespace SearchHelper.StartupManager
 		{
 			foreach (StartupElement elem in element.Elements)
 			{
-				RemoveStartupElement(elem);
 				elem.IsEnabled = false;
 
-				this.StoreDisabledElement(elem);
+				if (this.StoreDisabledElement(elem))
+				{
+					RemoveStartupElement(elem);
+				}
+				else
+				{
+					elem.IsEnabled = true;
+				}
 			}
 
 			element.SignalIsEnabledChanged();
@@ -68,8 +74,10 @@ namespace SearchHelper.StartupManager
 			{
 				try
 				{
-					var service = new ServiceController(SearchHelperResources.schedulerServiceName);
-					service.ExecuteCommand(151);
+					using (var service = new ServiceController(SearchHelperResources.schedulerServiceName))
+					{
+						service.ExecuteCommand(151);
+					}
 				}
 				catch
 				{
@@ -98,12 +106,18 @@ namespace SearchHelper.StartupManager
 						{
 							key.DeleteValue(elementToRemove.Value);
 						}
-						key.Close();
 					}
 				}
 				catch (Exception)
 				{
 					// ignored
+				}
+				finally
+				{
+					if (key != null)
+					{
+						key.Close();
+					}
 				}
 			}
 			else
@@ -404,6 +418,13 @@ namespace SearchHelper.StartupManager
 			{
 				//ignored
 			}
+			finally
+			{
+				if (regKey != null)
+				{
+					regKey.Close();
+				}
+			}
 		}
 
 		private void AddStartupFolder(int CSIDL)
@@ -421,7 +442,7 @@ namespace SearchHelper.StartupManager
 						foreach (string file in files)
 						{
 							string fileName = Path.GetFileName(file);
-							if (Path.GetExtension(file) == AppFilesResources.LNK)
+							if (string.Equals(Path.GetExtension(file), AppFilesResources.LNK, StringComparison.OrdinalIgnoreCase))
 							{
 								if (HelpfulClass.ReadShortcut(file, out target, out args))
 								{
@@ -462,13 +483,13 @@ namespace SearchHelper.StartupManager
 				return path.Trim();
 			}
 
-			int rpos = path.IndexOf(HelpfulClass.DoubleQuotesString, startPos);
+			int rpos = path.LastIndexOf(HelpfulClass.DoubleQuotesString, pos);
 			if (rpos >= 0)
 			{
-				return path.Substring(0, rpos).Trim();
+				return path.Substring(rpos + 1, startPos - rpos - 1).Trim();
 			}
 
-			return path.Trim();
+			return path.Substring(0, startPos).Trim();
 		}
 
 		private StartupXmlFile OpenStartupXmlFile()
