@@ -62,6 +62,26 @@ namespace SearchHelper.Tests
 			}
 		}
 
+		[Fact]
+		public void ScanGoesOnPastJunkNamesThatDifferOnlyInCase()
+		{
+			string root = NewRoot();
+			try
+			{
+				Plant(root, "speedtest.config", 5);
+				Plant(root, "SpeedTest.config", 5);
+				string part = Plant(root, Path.Combine(".download", "part"), 11);
+
+				var cleaner = new DeviceCleaner();
+				cleaner.StartScan("/", true);
+				Assert.Equal(11, cleaner.CleanTrashes[part]);
+			}
+			finally
+			{
+				Directory.Delete(root, true);
+			}
+		}
+
 		// Cleans only the planted a (10), b (20) and c (30) of root/.download, then reports what CleanFinished said.
 		private static object[] CleanPlanted(string root, long availableSize, out double lastProgress)
 		{

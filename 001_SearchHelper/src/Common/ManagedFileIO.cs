@@ -77,14 +77,29 @@ namespace Common
 			added.Set();
 		}
 
+		// An entry gone or unreadable since it was listed counts as hidden and as a link: passed over, not walked.
 		private static bool IsHidden(string path)
 		{
-			return (File.GetAttributes(path) & FileAttributes.Hidden) != 0;
+			try
+			{
+				return (File.GetAttributes(path) & FileAttributes.Hidden) != 0;
+			}
+			catch (Exception)
+			{
+				return true;
+			}
 		}
 
 		private static bool IsLink(string path)
 		{
-			return (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0;
+			try
+			{
+				return (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0;
+			}
+			catch (Exception)
+			{
+				return true;
+			}
 		}
 	}
 }

@@ -123,7 +123,7 @@ namespace SearchHelper
 
                 foreach (string folderPath in folders)
                 {
-                    if (Path.GetFileName(folderPath).Length == 9)
+                    if (Path.GetFileName(folderPath).Length == 38)
                     {
                         dirs.Add(Path.GetFileName(folderPath));
                     }
@@ -173,6 +173,8 @@ namespace SearchHelper
                 foreach (KeyValuePair<string, ulong> item in FindFiles(files_table, files))
                 {
                     long value = (long)item.Value;
+                    if (CleanTrashes.ContainsKey(item.Key.ToLower()))
+                        continue; // the same path in another letter case
                     CleanTrashes.Add(item.Key.ToLower(), value);
                     TrashSize += value;
                 }
@@ -213,9 +215,9 @@ namespace SearchHelper
                                     foreach (KeyValuePair<string, ulong> file in FindFilesInDir(folder, ref list))
                                     {
                                         long size = (long)file.Value;
-                                        if (CleanTrashes.ContainsKey(file.Key))
+                                        if (CleanTrashes.ContainsKey(file.Key.ToLower()))
                                             continue;
-                                        CleanTrashes.Add(file.Key, size);
+                                        CleanTrashes.Add(file.Key.ToLower(), size);
                                         TrashSize += size;
                                     }
 
