@@ -61,6 +61,12 @@ namespace SearchHelper.Tests
 		}
 
 		[Fact]
+		public void DefinitionsWithoutSectionsListNoPrograms()
+		{
+			Assert.Empty(new ProgramBase().GetAllPrograms());
+		}
+
+		[Fact]
 		public void PathsStayAsWrittenWhenDontUseGetFullPathIsSet()
 		{
 			XmlProgram.DontUseGetFullPath = true;

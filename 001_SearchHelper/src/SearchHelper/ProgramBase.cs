@@ -60,7 +60,7 @@ namespace SearchHelper
 		{
 			List<XmlProgramStructure> programCollection = new List<XmlProgramStructure>();
 
-			for (int i = 0; i < _sections.Count; i++)
+			for (int i = 0; i < Sections.Count; i++)
 			{
 				for (int j = 0; j < _sections[i].Programs.Count; j++)
 				{

@@ -44,14 +44,16 @@ namespace SearchHelper.PrivacyFinder
             get
             {
                 double selectedScore = 0;
+                int findersWithRecords = 0;
                 // определяем, выделен ли каждый из поисковиков
                 foreach (IPrivacyInfoFinder finder in Finders)
                 {
                     if (finder.FullDelete == true && ((PrivacyInfoFinderBase)finder).HasNotEmptyRecords) selectedScore += 1.0;
                     else if (finder.FullDelete == null && ((PrivacyInfoFinderBase)finder).HasNotEmptyRecords) selectedScore += 0.5;
+                    if (((PrivacyInfoFinderBase)finder).HasNotEmptyRecords) findersWithRecords++;
                 }
                 if (selectedScore == 0) return false;
-                else if (selectedScore == Finders.Count) return true;
+                else if (selectedScore == findersWithRecords) return true;
                 else return null;
             }
             set
