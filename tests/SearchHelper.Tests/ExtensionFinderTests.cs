@@ -154,6 +154,49 @@ namespace SearchHelper.Tests
 		}
 
 		[Fact]
+		public void ChromeFindsProfileWhenAnEarlierFolderContainsTheUserName()
+		{
+			// The profile folder's name inside an earlier folder's name, as "User" in "C:\Users\User".
+			string user = Path.GetFileName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+			string root = Path.Combine(Path.GetTempPath(), _id + user);
+			string localData = Path.Combine(root, user, "data");
+			string saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", localData);
+			try
+			{
+				WriteFile(Path.Combine(localData, @"Google\Chrome\User Data\Default\Extensions", _id, "1.0_0", "manifest.json"), "{\"name\": \"" + _id + "\"}");
+
+				Assert.Contains(Find(new ChromeExtensionFinder()), e => e.Name == _id);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved);
+				Directory.Delete(root, true);
+			}
+		}
+
+		[Fact]
+		public void GadgetWithoutIconInGadgetXmlIsListed()
+		{
+			string gadgets = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Microsoft\Windows Sidebar\Gadgets");
+			string gadget = Path.Combine(gadgets, _id + ".gadget");
+			List<string> created = CreateFolder(gadgets);
+			try
+			{
+				WriteFile(Path.Combine(gadget, "gadget.xml"), "<gadget><name>Notes " + _id + "</name></gadget>");
+
+				Extension found = Find(new GadgetFinder()).Find(e => e.Path == gadget);
+
+				Assert.NotNull(found);
+				Assert.Equal("Notes " + _id, found.Name);
+			}
+			finally
+			{
+				DeleteFolders(gadget, created);
+			}
+		}
+
+		[Fact]
 		public void IePluginFinderReportsBrowserHelperObjects()
 		{
 			string clsid = "{" + Guid.NewGuid().ToString().ToUpper() + "}";

@@ -77,11 +77,11 @@ namespace SearchHelper.Extensions
             string afterUserName = "";
             
             string localAppDataPath = System.Environment.GetFolderPath(AppDataFolder);
-            string owner = System.Environment.UserName;
+            string owner = Path.GetFileName(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile));
             
             string[] folders = localAppDataPath.Split(Path.DirectorySeparatorChar);
             int index = 0;
-            while (index < folders.Length && !folders[index].Contains(owner))
+            while (index < folders.Length && !folders[index].Equals(owner, StringComparison.OrdinalIgnoreCase))
             {
                 beforeUserName += folders[index] + Path.DirectorySeparatorChar;
                 index++;
@@ -223,9 +223,9 @@ namespace SearchHelper.Extensions
         public override void Clean()
         {
             base.Clean();
-            try
+            for (int i = 0; i < Results.Count; i++)
             {
-                for (int i = 0; i < Results.Count; i++)
+                try
                 {
                     Extension ext = Results[i];
                     if (ext.Entry != null)
@@ -244,10 +244,10 @@ namespace SearchHelper.Extensions
                         }
                     }
                 }
-            }
-            catch
-            {
-                
+                catch
+                {
+
+                }
             }
             InvokeCleanComplete();
         }

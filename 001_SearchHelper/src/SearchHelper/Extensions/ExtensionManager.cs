@@ -101,6 +101,8 @@ namespace SearchHelper.Extensions
         {
             try
             {
+                _removedCount = 0;
+                _totalCount = 0;
                 AddToTotalCount();
                 Monitor.Holders.Clear();
                 Monitor.Holders.AddRange(this.GetHolderPrograms());

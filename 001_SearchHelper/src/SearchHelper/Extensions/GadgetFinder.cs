@@ -32,14 +32,14 @@ namespace SearchHelper.Extensions
             string beforeUserName = "";
             string afterUserName = "";
             string AppDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);//всегда выдет    C:\Users\<Имя пользователя>\AppData\Local
-            string username = Environment.UserName;//получим имя пользователя
+            string username = Path.GetFileName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));//получим имя папки профиля пользователя
 
             string[] substrings = AppDataPath.Split(System.IO.Path.DirectorySeparatorChar);//разделим строку по разделителю. В массиве должно получиться примерно следующее:{C:,Users,<Имя Юзера>,AppData,Local}
             int i = 0;
-            for (; (i < substrings.Length) && (!substrings[i].Contains(username)); i++)
+            for (; (i < substrings.Length) && (!substrings[i].Equals(username, StringComparison.OrdinalIgnoreCase)); i++)
             {
                 beforeUserName = beforeUserName + substrings[i] + System.IO.Path.DirectorySeparatorChar;
-            }//С помощью этого цикла мы проходим по массиву, пока не дойдем до строки, содержащей имя пользователя. Таким образом, после выполнения цикла и мы имеем кусок строки, который стоит ДО имени пользователя(обычно это строка "С:\Users"), и к этой строке к концу добавлен разделитель(т.е. "C:\Users\")
+            }//С помощью этого цикла мы проходим по массиву, пока не дойдем до строки, равной имени папки профиля пользователя. Таким образом, после выполнения цикла и мы имеем кусок строки, который стоит ДО имени пользователя(обычно это строка "С:\Users"), и к этой строке к концу добавлен разделитель(т.е. "C:\Users\")
             i++;//теперь увеличим i, чтобы перейти на следующий индекс массива, и перестать вынимать имя пользователя!
 
             for (; i < substrings.Length; i++)
@@ -80,8 +80,10 @@ namespace SearchHelper.Extensions
                         gadgetXML.XmlResolver = null;
 
                         gadgetXML.LoadXml(File.ReadAllText(xmlPath));
-                        iconPath = item + Path.DirectorySeparatorChar + gadgetXML.GetElementsByTagName("icon")[0].Attributes["src"].Value;//item содержит полный путь к гаджету, к нему добавляется путь к иконке из Gadget.xml
-                        name = gadgetXML.GetElementsByTagName("name")[0].InnerText;
+                        XmlNode icon = gadgetXML.GetElementsByTagName("icon")[0];
+                        XmlNode nameNode = gadgetXML.GetElementsByTagName("name")[0];
+                        iconPath = icon != null && icon.Attributes["src"] != null ? item + Path.DirectorySeparatorChar + icon.Attributes["src"].Value : item + SpecificPaths.FILE_NAME_INFOPNG;//item содержит полный путь к гаджету, к нему добавляется путь к иконке из Gadget.xml
+                        name = nameNode != null ? nameNode.InnerText : item.Substring(item.LastIndexOf('\\') + 1).Replace(SpecificPaths.END_Gadget, "");
                     }
                     else
                     {
@@ -208,14 +210,14 @@ namespace SearchHelper.Extensions
                                 sidebarKilled = true;
                             }
 
-                            if (ExtensionRemoved != null)
-                                ExtensionRemoved(file);
-
                             try
                             {
                                 System.IO.Directory.Delete(file.Path, true);
                             }
-                            catch { }
+                            catch { continue; }
+
+                            if (ExtensionRemoved != null)
+                                ExtensionRemoved(file);
 
                             Results.RemoveAt(i);
                             i--;

@@ -128,11 +128,11 @@ namespace SearchHelper.Extensions
 				{
 					try
 					{
-						RegistryKey pluginKey = Registry.Users.OpenSubKey(userHive + "\\SOFTWARE\\Mozilla\\PreviousPlugins");
-						if (pluginKey != null) FindInRegistry(pluginKey, false);
+						using (RegistryKey pluginKey = Registry.Users.OpenSubKey(userHive + "\\SOFTWARE\\Mozilla\\PreviousPlugins"))
+							if (pluginKey != null) FindInRegistry(pluginKey, false);
 
-						pluginKey = Registry.Users.OpenSubKey(userHive + "\\SOFTWARE\\WOW6432Node\\Mozilla\\PreviousPlugins");
-						if (pluginKey != null) FindInRegistry(pluginKey, true);
+						using (RegistryKey pluginKey = Registry.Users.OpenSubKey(userHive + "\\SOFTWARE\\WOW6432Node\\Mozilla\\PreviousPlugins"))
+							if (pluginKey != null) FindInRegistry(pluginKey, true);
 					}
 					catch { }
 				}
@@ -145,11 +145,11 @@ namespace SearchHelper.Extensions
 
 			try
 			{
-				RegistryKey pluginKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Mozilla\\PreviousPlugins");
-				if (pluginKey != null) FindInRegistry(pluginKey, false);
+				using (RegistryKey pluginKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Mozilla\\PreviousPlugins"))
+					if (pluginKey != null) FindInRegistry(pluginKey, false);
 
-				pluginKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Mozilla\\PreviousPlugins");
-				if (pluginKey != null) FindInRegistry(pluginKey, true);
+				using (RegistryKey pluginKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Mozilla\\PreviousPlugins"))
+					if (pluginKey != null) FindInRegistry(pluginKey, true);
 			}
 			catch { }
 			finally
@@ -166,7 +166,7 @@ namespace SearchHelper.Extensions
 			foreach (string path in paths)
 			{
 				SleepPause();
-				RegistryKey pluginKey = registryKey.OpenSubKey(path);
+				using RegistryKey pluginKey = registryKey.OpenSubKey(path);
 				if (pluginKey == null)
 					continue;
 
@@ -189,12 +189,12 @@ namespace SearchHelper.Extensions
 			string beforeUserName = String.Empty;
 			string afterUserName = String.Empty;
 			string profile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-			string userName = Environment.UserName;
+			string userName = Path.GetFileName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
 
 			string[] parts = profile.Split(Path.DirectorySeparatorChar);
 
 			int i;
-			for (i = 0; (i < parts.Length) && !parts[i].Contains(userName); ++i)
+			for (i = 0; (i < parts.Length) && !parts[i].Equals(userName, StringComparison.OrdinalIgnoreCase); ++i)
 			{
 				beforeUserName += parts[i] + Path.DirectorySeparatorChar;
 			}
@@ -273,15 +273,16 @@ namespace SearchHelper.Extensions
 
 		private MozillaPlugin FindExtensionXpi(string extensionPath)
 		{
+			ZipFile zipFile = null;
 			try
 			{
 				MozillaPlugin plugin = new MozillaPlugin();
-				ZipFile zipFile = new ZipFile(extensionPath);
+				zipFile = new ZipFile(extensionPath);
 				ZipEntry entry = zipFile.GetEntry("install.rdf");
 				if (entry != null)
 				{
 					var inputStream = zipFile.GetInputStream(entry);
-					var settings = new XmlReaderSettings() { IgnoreComments = true, ProhibitDtd = false, XmlResolver = null };
+					var settings = new XmlReaderSettings() { IgnoreComments = true, ProhibitDtd = false, XmlResolver = null, CloseInput = true };
 					using (XmlReader reader = XmlReader.Create(inputStream, settings))
 					{
 						XmlDocument doc = new XmlDocument();
@@ -300,14 +301,19 @@ namespace SearchHelper.Extensions
 			{
 				return null;
 			}
+			finally
+			{
+				if (zipFile != null)
+					zipFile.Close();
+			}
 		}
 
 		private void GetIconForPlugin(string extensionPath, ZipFile zipFile, MozillaPlugin plugin, ZipEntry iconEntry)
 		{
 			var nakedPath = Path.GetFileNameWithoutExtension(extensionPath);
 			var iconPath = System.Environment.ExpandEnvironmentVariables(@"%TEMP%") + String.Format("\\{0}.png", nakedPath);
-			var zippedStream = zipFile.GetInputStream(iconEntry);
-			using (var iconStream = File.OpenWrite(iconPath))
+			using (var zippedStream = zipFile.GetInputStream(iconEntry))
+			using (var iconStream = File.Create(iconPath))
 			{
 				var buff = new byte[4096];
 				ICSharpCode.SharpZipLib.Core.StreamUtils.Copy(zippedStream, iconStream, buff);
@@ -373,7 +379,7 @@ namespace SearchHelper.Extensions
 									plugin.IconPath = Path.Combine(extensionPath, relIconPath.Replace('/', '\\'));
 									if (!File.Exists(plugin.IconPath))
 									{
-										plugin.IconPath = Path.Combine(extensionPath, ("/" + relIconPath).Replace('/', '\\'));
+										plugin.IconPath = extensionPath + ("/" + relIconPath).Replace('/', '\\');
 									}
 								}
 							}
@@ -486,9 +492,9 @@ namespace SearchHelper.Extensions
 		public override void Clean()
 		{
 			base.Clean();
-			try
+			for (int i = 0; i < Results.Count; i++)
 			{
-				for (int i = 0; i < Results.Count; i++)
+				try
 				{
 					Extension ext = Results[i];
 					if (ext.Entry != null)
@@ -506,8 +512,8 @@ namespace SearchHelper.Extensions
 						}
 					}
 				}
+				catch { }
 			}
-			catch { }
 
 			InvokeCleanComplete();
 		}

@@ -57,12 +57,12 @@ namespace SearchHelper.Extensions
 			string beforeUserName="";
 			string afterUserName="";
 			string currentUserPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
-			string currentUser = Environment.UserName;
+			string currentUser = Path.GetFileName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
 			string []currentUserPathSplitted=currentUserPath.Split(Path.DirectorySeparatorChar);
 			bool isUserNameFound = false;
 			foreach(string field in currentUserPathSplitted)
 			{
-				if(!isUserNameFound && field.Contains(currentUser))
+				if(!isUserNameFound && field.Equals(currentUser, StringComparison.OrdinalIgnoreCase))
 				{
 					isUserNameFound=true;
 					continue;
@@ -82,7 +82,7 @@ namespace SearchHelper.Extensions
 			isUserNameFound = false;
 			foreach(var field in currentUserPathSplitted)
 			{
-				if(!isUserNameFound && field.Contains(currentUser))
+				if(!isUserNameFound && field.Equals(currentUser, StringComparison.OrdinalIgnoreCase))
 				{
 					isUserNameFound=true;
 					continue;
@@ -209,9 +209,9 @@ namespace SearchHelper.Extensions
 		public override void Clean()
 		{
 			base.Clean();
-			try{
-				for (int i = 0; i < Results.Count; i++)
-				{
+			for (int i = 0; i < Results.Count; i++)
+			{
+				try{
 					Extension ext = Results[i];
 					if(ext.Entry!=null)
 					{
@@ -249,8 +249,8 @@ namespace SearchHelper.Extensions
 							}
 						}
 					}
-				}
-			}catch{}
+				}catch{}
+			}
 			InvokeCleanComplete();
 		}
 		#endregion methods

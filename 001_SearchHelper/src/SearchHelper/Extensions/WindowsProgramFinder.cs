@@ -157,7 +157,7 @@ namespace SearchHelper.Extensions
 					int i=output.IndexOf(":");
 					codePage=Convert.ToInt32(output.Substring(i+1).Trim());
 				}catch{}
-				var dismInfo=new ProcessStartInfo(SysnativeDismFileName);
+				var dismInfo=new ProcessStartInfo(File.Exists(SysnativeDismFileName) ? SysnativeDismFileName : DismFileName);
 				dismInfo.UseShellExecute=false;
 				dismInfo.Arguments=string.Format(@"/Online /English /Get-FeatureInfo /FeatureName:{0}", featureName);
 				dismInfo.RedirectStandardOutput=true;
