@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading;
 using Common;
 using Microsoft.Win32;
 using RegistryCleaner;
@@ -84,7 +86,7 @@ namespace SearchHelper.Tests
 			SetValue(Registry.LocalMachine, HelpFilesKey, _id + "missing.hlp", _folder);
 			// The machine's uninstall list is missing: the user's is still scanned (an empty entry is an error).
 			Registry.Users.CreateSubKey(_id + @"apps\ApplicationInfo_STR_40\EmptyProgram").Close();
-			SetValue(Registry.Users, _id + @"\AppEvents\Schemes\Apps\TestApp\TestEvent\current", "", Path.Combine(_folder, "missing.wav"));
+			SetValue(Registry.Users, _id + @"\AppEvents\Schemes\Apps\TestApp\TestEvent\.Current", "", Path.Combine(_folder, "missing.wav"));
 			SetValue(Registry.ClassesRoot, @"CLSID\" + _clsidMissing + @"\InprocServer32", "", missing);
 			SetValue(Registry.ClassesRoot, @"CLSID\" + _clsidExisting + @"\InprocServer32", "", _existing);
 		}
@@ -98,6 +100,7 @@ namespace SearchHelper.Tests
 			begin(master);
 			master.WaitForScaning();
 			Assert.True(completed);
+			Assert.False(master.ScanerIsOnWorkingState);
 			return scanners;
 		}
 
@@ -176,6 +179,7 @@ namespace SearchHelper.Tests
 
 			master.BeginRestoring(backup);
 			master.WaitForRestoring();
+			Assert.False(master.RestorerIsOnWorkingState);
 
 			using (RegistryKey key = Registry.CurrentUser.OpenSubKey(sub))
 			{
@@ -186,6 +190,42 @@ namespace SearchHelper.Tests
 				Assert.Equal(RegistryValueKind.MultiString, key.GetValueKind("lines"));
 			}
 			Assert.Empty(Directory.GetFiles(backups));
+		}
+
+		[Fact]
+		public void StartingAgainOrStoppingEndsTheRunningScanAndReportsItStopped()
+		{
+			var master = new RegScannerMasterClass();
+			var states = new List<bool>();
+			var started = new ManualResetEvent(false);
+			master.ScaningStateChanged += s => states.Add(s);
+			master.ScaningScanerChanged += s => { try { started.Set(); } finally { Thread.Sleep(300); } }; // a stop waits out a finally
+			master.BeginScaningAll();
+			Thread first = master.ScaningThread;
+			started.WaitOne();
+
+			master.BeginScaningAll();
+			Assert.False(first.IsAlive);
+			master.StopScaning();
+
+			Assert.False(master.ScanerIsOnWorkingState);
+			Assert.Equal(new[] { true, false, true, false }, states);
+		}
+
+		[Fact]
+		public void RecentDocumentsOfAUserAreLookedUpInThatUsersRecentFolder()
+		{
+			string explorer = _id + @"\Software\Microsoft\Windows\CurrentVersion\Explorer";
+			string recent = Path.Combine(_folder, "recent");
+			SetValue(Registry.Users, explorer + @"\Shell Folders", "Recent", recent);
+			File.WriteAllText(string.Format(@"{0}\{1}.lnk", recent, "kept.txt"), "x"); // the scanner's form of the path
+			SetValue(Registry.Users, explorer + @"\RecentDocs\.txt", "0", Encoding.Unicode.GetBytes("kept.txt\0"));
+			SetValue(Registry.Users, explorer + @"\RecentDocs\.txt", "1", Encoding.Unicode.GetBytes("gone.txt\0"));
+			var master = new RegScannerMasterClass();
+
+			Scan(master, m => m.BeginScaning(ScanersEnum.UserMRULists));
+
+			Assert.Equal(new[] { "gone.txt" }, master.Errors.Where(e => e.RegKeyPath.IndexOf(_id, StringComparison.OrdinalIgnoreCase) >= 0).Select(e => e.Data));
 		}
 	}
 }

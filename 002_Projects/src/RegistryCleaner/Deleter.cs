@@ -84,7 +84,11 @@ namespace RegistryCleaner
                     var keyHandle = (SafeHandle)handle.GetValue(regKey);
 
                     int ikey = keyHandle.DangerousGetHandle().ToInt32();
-                    DeleteRegistryKeyValue(ikey, strLimitValue);
+                    if (!DeleteRegistryKeyValue(ikey, strLimitValue))
+                    {
+                        regKey.Close();
+                        return false;
+                    }
                 }
                 else //if delete all
                 {
@@ -140,6 +144,7 @@ namespace RegistryCleaner
             }
             catch
             {
+                regKey.Close();
                 return false;
             }
 
@@ -147,13 +152,15 @@ namespace RegistryCleaner
             return true;
         }
 
-        private static void DeleteRegistryKeyValue(int hKey, string strName)
+        private static bool DeleteRegistryKeyValue(int hKey, string strName)
         {
             if (hKey != 0)
             {
                 strName = (strName.ToUpper().CompareTo(EmbeddedStrings.StringTable.Get(579)) == 0) ? "" : strName;
-                RegDeleteValueA(hKey, strName);
+                int result = RegDeleteValueA(hKey, strName);
+                return result == 0 || result == 2; // 2 (not found): the value is already gone, as a missing key counts as deleted above
             }
+            return false;
         }
 
         [DllImport("advapi32.dll", EntryPoint = "RegDeleteValue")]

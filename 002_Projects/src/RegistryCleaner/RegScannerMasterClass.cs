@@ -202,8 +202,10 @@ namespace RegistryCleaner
                 try
                 {
                     ScaningThread.Abort();
+                    ScaningThread.Join();
                 }
                 catch (ThreadAbortException) { }
+            ScanerIsOnWorkingState = false;
         }
 
         public void BeginScaning(ScanersEnum scanersToRun)
@@ -238,6 +240,7 @@ namespace RegistryCleaner
             if (ScanerToRun(ScanersEnum.WindowsFonts)) new Scaners.WindowsFonts(this).StartScaning();
             if (ScanerToRun(ScanersEnum.WindowsHelpFiles)) new Scaners.WindowsHelpFiles(this).StartScaning();
             if (ScanerToRun(ScanersEnum.WindowsSounds)) new Scaners.WindowsSounds(this).StartScaning();
+            ScanerIsOnWorkingState = false;
 				if (ScaningCompited != null)
 				{
 					ScaningCompited();
@@ -318,6 +321,7 @@ namespace RegistryCleaner
             {
                 Deleter.DeleteErrors(controller);
             }
+            CleanerIsOnWorkingState = false;
             if (CleaningComplited != null)
             {
                 CleaningComplited();
@@ -346,9 +350,11 @@ namespace RegistryCleaner
                 try
                 {
                     CleaningThread.Abort();
+                    CleaningThread.Join();
                 }
                 catch (ThreadAbortException)
                 { }
+            CleanerIsOnWorkingState = false;
 
         }
         #endregion //Cleaning Handling
@@ -431,8 +437,10 @@ namespace RegistryCleaner
                 try
                 {
                     RestoringThread.Abort();
+                    RestoringThread.Join();
                 }
                 catch (ThreadAbortException) { }
+            RestorerIsOnWorkingState = false;
         }
         public void BeginRestoring(string backupFileName)
         {
@@ -461,6 +469,7 @@ namespace RegistryCleaner
                 return;
             }
             Restorer.Restore(backupFileName);
+            RestorerIsOnWorkingState = false;
             if (RestoringComplited != null)
             {
                 RestoringComplited();

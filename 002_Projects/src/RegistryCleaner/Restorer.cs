@@ -46,9 +46,12 @@ namespace RegistryCleaner
             Logger.Log(EmbeddedStrings.StringTable.Get(839));
             var ser = new XmlSerializer(typeof(XmlRegistryError[]));
 
-            var reader = new StreamReader(backupFilePath);
-            var xmlReader = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
-            var array = ser.Deserialize(xmlReader) as XmlRegistryError[];
+            XmlRegistryError[] array;
+            using (var reader = new StreamReader(backupFilePath))
+            {
+                var xmlReader = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
+                array = ser.Deserialize(xmlReader) as XmlRegistryError[];
+            }
             if (array == null || array.Length == 0)
                 array = new XmlRegistryError[0];
 
@@ -92,10 +95,11 @@ namespace RegistryCleaner
                         key.SetValue(value.Name, value.Value, value.Type);
 
                 }
+                if (key != null)
+                    key.Close();
 
             }
 
-            reader.Close();
             if (allRestored) // a key that could not be created keeps its backup
                 DeleteBackupFile(backupFilePath);
             Logger.Log(EmbeddedStrings.StringTable.Get(96));
