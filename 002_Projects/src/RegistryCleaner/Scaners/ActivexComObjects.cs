@@ -44,7 +44,8 @@ namespace RegistryCleaner.Scaners
             {
                 try
                 {
-                    isok &= ScanServers(_helpfulClass.OpenRegKey(str_path));
+                    using (RegistryKey key_CLSID = _helpfulClass.OpenRegKey(str_path))
+                        isok &= ScanServers(key_CLSID);
                 }
                 catch (Exception)
                 {
@@ -72,9 +73,10 @@ namespace RegistryCleaner.Scaners
                 {
                     // шагаем
                     RegScannerMasterClass.WaitWhilePause();
+                    RegistryKey key_Server = null;
                     try
                     {
-                        RegistryKey key_Server = key_CLSID.OpenSubKey(str_clsid + "\\" + str_server);
+                        key_Server = key_CLSID.OpenSubKey(str_clsid + "\\" + str_server);
                         if (key_Server == null)
                         {
                             continue;
@@ -88,14 +90,17 @@ namespace RegistryCleaner.Scaners
                                                            key_Server.ToString(),
                                                            str_File);
                         }
-                        key_Server.Close();
                     }
                     catch (System.Security.SecurityException)
                     {
                     }
+                    finally
+                    {
+                        if (key_Server != null)
+                            key_Server.Close();
+                    }
                 }
             }
-            key_CLSID.Close();
             return true;
         }
 

@@ -40,11 +40,13 @@ namespace RegistryCleaner.Scaners
             try
             {
                 isok &= SearchAddRemoveList();
-                isok &= checkARPCache(Registry.LocalMachine.OpenSubKey("ApplicationInfo_STR_38"));
+                using (RegistryKey key_ARPCache = Registry.LocalMachine.OpenSubKey("ApplicationInfo_STR_38"))
+                    isok &= checkARPCache(key_ARPCache);
                 // проверить пользовательские ветки
                 foreach (string tusername in HelpfulClass.GetUsersSubKeyNames("ApplicationInfo_STR_38"))
                 {
-                    isok &= checkARPCache(_helpfulClass.OpenRegKey(tusername));
+                    using (RegistryKey key_ARPCache = _helpfulClass.OpenRegKey(tusername))
+                        isok &= checkARPCache(key_ARPCache);
                 }
                 Logger.Log("Finished: " + ScanerValue);
                 return isok;
@@ -70,8 +72,9 @@ namespace RegistryCleaner.Scaners
             {
                 try
                 {
-                    list.Add(_helpfulClass.OpenRegKey(subKeyName).OpenSubKey(
-                        "ApplicationInfo_STR_40", true));
+                    using (RegistryKey key_User = _helpfulClass.OpenRegKey(subKeyName))
+                        list.Add(key_User.OpenSubKey(
+                            "ApplicationInfo_STR_40", true));
                 }
                 catch (Exception)
                 {
@@ -85,8 +88,9 @@ namespace RegistryCleaner.Scaners
                     {
                         try
                         {
-                            list.Add(_helpfulClass.OpenRegKey(subKeyName).OpenSubKey(
-                                "ApplicationInfo_STR_41", true));
+                            using (RegistryKey key_User = _helpfulClass.OpenRegKey(subKeyName))
+                                list.Add(key_User.OpenSubKey(
+                                    "ApplicationInfo_STR_41", true));
                         }
                         catch (Exception)
                         {
@@ -105,9 +109,10 @@ namespace RegistryCleaner.Scaners
                     foreach (String subkeystr_Prog in key_ARP.GetSubKeyNames())
                     {
                         RegScannerMasterClass.WaitWhilePause();
+                        RegistryKey key_prog = null;
                         try
                         {
-                            RegistryKey key_prog = key_ARP.OpenSubKey(subkeystr_Prog);
+                            key_prog = key_ARP.OpenSubKey(subkeystr_Prog);
                             if (key_prog == null)
                             {
                                 continue;
@@ -144,7 +149,13 @@ namespace RegistryCleaner.Scaners
                         catch (Exception)
                         {
                         }
+                        finally
+                        {
+                            if (key_prog != null)
+                                key_prog.Close();
+                        }
                     }
+                    key_ARP.Close();
                 }
                 catch
                 {
@@ -177,7 +188,8 @@ namespace RegistryCleaner.Scaners
                 RegScannerMasterClass.WaitWhilePause();
                 try
                 {
-                    if (Registry.LocalMachine.OpenSubKey("ApplicationInfo_STR_43" + str) == null)
+                    RegistryKey key_Uninstall = Registry.LocalMachine.OpenSubKey("ApplicationInfo_STR_43" + str);
+                    if (key_Uninstall == null)
                     {
                         PathChanged("ApplicationInfo_STR_43" + str);
                         _helpfulClass.AddNewRegKeyError(ScanersEnum.ApplicationInfo, ScanerValue,
@@ -186,6 +198,8 @@ namespace RegistryCleaner.Scaners
                                                        "",
                                                        "CleanVariant_STR_ActionsForDel1");
                     }
+                    else
+                        key_Uninstall.Close();
                 }
                 catch (System.Security.SecurityException)
                 {

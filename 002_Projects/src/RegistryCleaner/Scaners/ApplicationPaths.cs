@@ -73,6 +73,7 @@ namespace RegistryCleaner.Scaners
                                                        str_path, str_path);
                     }
                 }
+                key_InstallFolders.Close();
             }
             catch (System.Security.SecurityException)
             {
@@ -103,9 +104,10 @@ namespace RegistryCleaner.Scaners
             foreach (string strSub_AppPath in key_AppPaths.GetSubKeyNames())
             {
                 RegScannerMasterClass.WaitWhilePause();
+                RegistryKey key_AppPath = null;
                 try
                 {
-                    RegistryKey key_AppPath = key_AppPaths.OpenSubKey(strSub_AppPath);
+                    key_AppPath = key_AppPaths.OpenSubKey(strSub_AppPath);
                     PathChanged(key_AppPath);
                     if (key_AppPath == null)
                     {
@@ -155,6 +157,11 @@ namespace RegistryCleaner.Scaners
                 }
                 catch (Exception)
                 {
+                }
+                finally
+                {
+                    if (key_AppPath != null)
+                        key_AppPath.Close();
                 }
             }
             key_AppPaths.Close();

@@ -77,6 +77,7 @@ namespace RegistryCleaner.Scaners
                                                                 RegErrorTypes.MissingEXE8Dot3, key_Parent.ToString(),
                                                                 valueName, valueName);
                         }
+                        key_Parent.Close();
                     }
                     catch (Exception)
                     {
@@ -93,16 +94,24 @@ namespace RegistryCleaner.Scaners
             {
                 try
                 {
-                    string recent = Environment.GetFolderPath(Environment.SpecialFolder.Recent);
+                    string recent; // this user's Recent folder, as the user's hive names it
+                    using (RegistryKey key_Folders = _helpfulClass.OpenRegKey(raw_path.Replace("RecentDocs", "Shell Folders")))
+                        recent = key_Folders == null ? null : key_Folders.GetValue("Recent") as string;
+                    if (string.IsNullOrEmpty(recent))
+                        continue;
 
                     RegistryKey key_Parent = _helpfulClass.OpenRegKey(raw_path);
                     if (key_Parent == null)
-                        return false;
+                    {
+                        retVal = false;
+                        continue;
+                    }
                     foreach (string str_key in key_Parent.GetSubKeyNames())
                     {
                         RegScannerMasterClass.WaitWhilePause();
                         RegistryKey key = key_Parent.OpenSubKey(str_key);
                         if (key != null)
+                        {
                             foreach (string value in key.GetValueNames())
                             {
                                 RegScannerMasterClass.WaitWhilePause();
@@ -118,7 +127,10 @@ namespace RegistryCleaner.Scaners
                                                                             key.ToString(), value, MRUFile);
                                 }
                             }
+                            key.Close();
+                        }
                     }
+                    key_Parent.Close();
                 }
                 catch (Exception)
                 {
@@ -138,7 +150,10 @@ namespace RegistryCleaner.Scaners
                 {
                     RegistryKey key_Parent = _helpfulClass.OpenRegKey(raw_path);
                     if (key_Parent == null)
-                        return false;
+                    {
+                        retVal = false;
+                        continue;
+                    }
                     foreach (string str_key in key_Parent.GetSubKeyNames())
                     {
                         RegScannerMasterClass.WaitWhilePause();
@@ -153,8 +168,10 @@ namespace RegistryCleaner.Scaners
                                 _helpfulClass.AddNewRegKeyError(ScanersEnum.UserMRULists, ScanerValue,
                                                                 RegErrorTypes.MissingEXE8Dot3, key.Name, value, value);
                             }
+                            key.Close();
                         }
                     }
+                    key_Parent.Close();
                 }
                 catch (Exception)
                 {

@@ -39,7 +39,8 @@ namespace RegistryCleaner.Scaners
                 RegScannerMasterClass.WaitWhilePause();
                 try
                 {
-                    retVal &= ScanForInvalidFonts(_helpfulClass.OpenRegKey(ScanPath));
+                    using (RegistryKey key_Fonts = _helpfulClass.OpenRegKey(ScanPath))
+                        retVal &= ScanForInvalidFonts(key_Fonts);
                 }
                 catch (System.Security.SecurityException)
                 {

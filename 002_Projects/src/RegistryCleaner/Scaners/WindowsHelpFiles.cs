@@ -73,6 +73,7 @@ namespace RegistryCleaner.Scaners
                             !HelpfulClass.FileExists(Path.Combine(pathToHelpFile, valueName)))
                             _helpfulClass.AddNewRegKeyError(ScanersEnum.WindowsHelpFiles, ScanerValue, RegErrorTypes.MissingEXE8Dot3, key_AppPaths.ToString(), valueName,valueName);
             }
+            key_AppPaths.Close();
             return true;
         }
     }

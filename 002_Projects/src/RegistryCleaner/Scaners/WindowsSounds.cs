@@ -20,6 +20,7 @@ namespace RegistryCleaner.Scaners
                 if (key_SchemesApps != null)
                 {
                     CreateScanPathes(key_SchemesApps);
+                    key_SchemesApps.Close();
                 }
             }
         }
@@ -44,25 +45,29 @@ namespace RegistryCleaner.Scaners
                 RegScannerMasterClass.WaitWhilePause();
                 RegistryKey key = parrent.OpenSubKey(item);
                 if (key != null)
+                {
                     CreateScanPathes(key);
+                    key.Close();
+                }
             }
         }
 
         public override bool StartScaning()
         {
+            RegistryKey key = null;
             try
             {
                 Logger.Log("Scaner Start: " + ScanerValue);
                 foreach (var ScanPath in ScanPaths)
                 {
-                    RegistryKey key = _helpfulClass.OpenRegKey(ScanPath);
+                    key = _helpfulClass.OpenRegKey(ScanPath);
                     if (key != null)
                     {
                         foreach (string str_sound in key.GetSubKeyNames())
                         {
                             RegScannerMasterClass.WaitWhilePause();
                             if (!string.IsNullOrEmpty(str_sound))
-                                if ((str_sound.CompareTo(".Default") == 0) || (str_sound.CompareTo("current") == 0))
+                                if (string.Equals(str_sound, ".Default", StringComparison.OrdinalIgnoreCase) || string.Equals(str_sound, ".Current", StringComparison.OrdinalIgnoreCase))
                                 {
                                     RegistryKey key_Sound = key.OpenSubKey(str_sound);
                                     if (key_Sound != null)
@@ -74,6 +79,7 @@ namespace RegistryCleaner.Scaners
                                                 _helpfulClass.AddNewRegKeyError(ScanersEnum.WindowsSounds, ScanerValue,
                                                                                 RegErrorTypes.MissingEXE8Dot3,
                                                                                 key_Sound.ToString(), @"Values...");
+                                        key_Sound.Close();
                                     }
                                 }
                         }
@@ -87,6 +93,11 @@ namespace RegistryCleaner.Scaners
             {
                 Logger.Log("Scaner terminated: " + ScanerValue);
                 return false;
+            }
+            finally
+            {
+                if (key != null)
+                    key.Close();
             }
         }
     }
